@@ -1,0 +1,5 @@
+using Nop.Web.Framework.Models;
+
+namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Models;
+
+public record WebhookEventListModel : BasePagedListModel<WebhookEventModel>;

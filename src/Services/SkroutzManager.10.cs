@@ -1,0 +1,34 @@
+using System;
+using System.Threading.Tasks;
+using Nop.Core.Domain.Orders;
+using MelveVo.Plugin.Marketplace.Skroutz.Api;
+using MelveVo.Plugin.Marketplace.Skroutz.Domain;
+
+namespace MelveVo.Plugin.Marketplace.Skroutz.Services
+{
+    public partial class SkroutzManager
+    {
+        private async Task<(Order Order, bool Created)> ProcessOrderAsync(
+            SkroutzAccount account,
+            SkroutzOrder record,
+            SkroutzOrderDto order)
+        {
+            if (record.OrderId > 0)
+            {
+                var order2 = await _orderService.GetOrderByIdAsync(record.OrderId);
+                return (order2 is { Deleted: false } ? order2 : null, false);
+            }
+
+            // skip cancelled orders in Skroutz, to save in our system. it is just unnecessary
+            if (
+                record.ImportStatus == SkroutzOrderImportStatus.Skipped &&
+                record.LastError?.StartsWith("Cancelled", StringComparison.InvariantCulture) == true
+            ) {
+                return (null, false);
+            }
+
+            var newOrder = await CreateOrderAsync(account, record, order);
+            return (newOrder, true);
+        }
+    }
+}
