@@ -316,7 +316,7 @@ public class SkroutzDefaults
     /// </summary>
     public static string GetFeedFileName(int accountId)
     {
-        return string.Format(CultureInfo.InvariantCulture, "feed-{0}.xml.gz", accountId);
+        return string.Format(CultureInfo.InvariantCulture, "feed-{0}.xml", accountId);
     }
 
     /// <summary>
@@ -605,4 +605,65 @@ public class SkroutzDefaults
     /// CRLF and LF separators.
     /// </summary>
     public static char[] LineSeparators { get; } = ['\r', '\n'];
+
+    /// <summary>
+    /// Extension of the gzip copy of a feed file.
+    /// </summary>
+    public static string GzipExtension => ".gz";
+
+    /// <summary>
+    /// Path between the store URL and the public feed route.
+    /// </summary>
+    public static string PublicFeedPath => "/";
+
+    /// <summary>
+    /// Path between the store URL and the public webhook route.
+    /// </summary>
+    public static string PublicWebhookPath => "/";
+
+    /// <summary>
+    /// Demo order change that makes Skroutz send the status webhook.
+    /// </summary>
+    public static string DemoWebhookStatusValue => "state_change";
+
+    /// <summary>
+    /// File name prefix of uploaded invoices.
+    /// </summary>
+    public static string InvoiceFileNamePrefix => "invoice-";
+
+    /// <summary>
+    /// Error text of an invoice that Skroutz does not accept yet.
+    /// </summary>
+    public static string InvoiceNotYetAvailableError => "invoice_not_yet_available";
+
+    /// <summary>
+    /// Prefix of the order notes written by the plugin.
+    /// </summary>
+    public static string LogPrefix => "[Skroutz] ";
+
+    /// <summary>
+    /// Message of a rejection without a reason.
+    /// </summary>
+    public static string RejectReasonRequired => "A rejection reason is required.";
+
+    /// <summary>
+    /// Folder of the plugin's admin views.
+    /// </summary>
+    public static string ViewPathBase => $"~/Plugins/{PluginLog.Folder}/Areas/Admin/Views";
+
+    /// <summary>
+    /// Admin menu addresses.
+    /// </summary>
+    public static class Admin
+    {
+        public static string DashboardRoute => "/Admin/Skroutz/Configure";
+
+        public static string AccountsRoute => "/Admin/SkroutzAccount/List";
+
+        public static string OrdersRoute => "/Admin/SkroutzOrder/List";
+
+        public static string LogsRoute => "/Admin/Skroutz/Logs";
+
+        public static string HelpRoute => "https://plugins.example";
+    }
 }

@@ -20,19 +20,19 @@ public class RouteProvider : IRouteProvider
         endpointRouteBuilder.MapControllerRoute(
             name: SkroutzDefaults.FeedGzRouteName,
             pattern: SkroutzDefaults.FeedGzRoutePattern,
-            defaults: new { controller = "SkroutzFeed", action = "GetGz" },
+            defaults: new { controller = "SkroutzPublic", action = "FeedGz" },
             constraints: null,
             dataTokens: null);
 
         endpointRouteBuilder.MapControllerRoute(
             name: SkroutzDefaults.FeedRouteName,
             pattern: SkroutzDefaults.FeedRoutePattern,
-            defaults: new { controller = "SkroutzFeed", action = "Get" });
+            defaults: new { controller = "SkroutzPublic", action = "Feed" });
 
         endpointRouteBuilder.MapControllerRoute(
             name: SkroutzDefaults.WebhookRouteName,
             pattern: SkroutzDefaults.WebhookRoutePattern,
-            defaults: new { controller = "SkroutzFeed", action = "Receive" });
+            defaults: new { controller = "SkroutzPublic", action = "Webhook" });
     }
 
     public int Priority => 0;

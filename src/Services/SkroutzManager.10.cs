@@ -27,7 +27,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                 return (null, false);
             }
 
-            var newOrder = await CreateOrderAsync(account, record, order);
+            var newOrder = await ImportOrderAsync(record, account, order);
             return (newOrder, true);
         }
     }

@@ -13,7 +13,7 @@ public partial class SkroutzManager
     /// <summary>
     /// Processes a single order: fetch details, persist snapshot, create order when needed.
     /// </summary>
-    public async Task<OrderProcessResult> ProcessOrderAsync(SkroutzAccount account, string code, string trigger, bool forceAccept = false)
+    public async Task<OrderProcessResult> ProcessOrderAsync(SkroutzAccount account, string code, string trigger = "admin", bool forceAccept = false)
     {
         code = code?.Trim();
 
@@ -54,7 +54,7 @@ public partial class SkroutzManager
             if (string.IsNullOrWhiteSpace(orderDto.Code))
                 orderDto.Code = code;
 
-            var (order, changes) = await SaveSnapshotAsync(account, existing, orderDto, response.Body);
+            var (order, changes) = await UpsertOrderFromSnapshotAsync(account, existing, orderDto, response.Body);
 
             // Orders placed before the configured import cutoff are skipped.
             if (order.OrderId == 0
@@ -76,7 +76,7 @@ public partial class SkroutzManager
                     if (order.OrderId == 0 &&
                         (order.ImportStatus == SkroutzOrderImportStatus.WaitingForAcceptance ||
                          order.ImportStatus == SkroutzOrderImportStatus.Failed)
-                        && await DecideOpenOrderAsync(account, order, orderDto, forceAccept))
+                        && await AcceptOrderAsync(order, account, forceAccept, orderDto))
                     {
                         attempt++;
                         continue;
@@ -85,7 +85,7 @@ public partial class SkroutzManager
                     break;
 
                 case MarketplaceOrderStates.Accepted:
-                    var (acceptedOrder, acceptedMagicNumberGenerated) = await EnsureNopOrderAsync(account, order, orderDto);
+                    var (acceptedOrder, acceptedMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
                     if (acceptedOrder != null)
                     {
                         await ApplyVoucherAsync(account, order, acceptedOrder, orderDto, changes, acceptedMagicNumberGenerated);
@@ -97,7 +97,7 @@ public partial class SkroutzManager
                     break;
 
                 case MarketplaceOrderStates.Dispatched:
-                    var (dispatchedOrder, dispatchedMagicNumberGenerated) = await EnsureNopOrderAsync(account, order, orderDto);
+                    var (dispatchedOrder, dispatchedMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
                     if (dispatchedOrder != null)
                     {
                         await ApplyVoucherAsync(account, order, dispatchedOrder, orderDto, changes, dispatchedMagicNumberGenerated);
@@ -110,7 +110,7 @@ public partial class SkroutzManager
 
                 case MarketplaceOrderStates.Delivered:
                 case MarketplaceOrderStates.PartiallyDelivered:
-                    var (deliveredOrder, deliveredMagicNumberGenerated) = await EnsureNopOrderAsync(account, order, orderDto);
+                    var (deliveredOrder, deliveredMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
                     if (deliveredOrder != null)
                     {
                         if (order.State == MarketplaceOrderStates.Delivered)
@@ -130,7 +130,7 @@ public partial class SkroutzManager
                 case MarketplaceOrderStates.Refused:
                 case MarketplaceOrderStates.Expired:
                     if (stateChanged || order.OrderId > 0)
-                        await ApplyCancellationAsync(account, order, orderDto, stateChanged);
+                        await ProcessAcceptedRejectedOrderAsync(_skroutzHttpClient, account, order, orderDto, stateChanged);
 
                     break;
 

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using System.Xml;
-using MelveVo.Plugin.Marketplace.Skroutz.Compatibility;
 using MelveVo.Plugin.Marketplace.Skroutz.Data;
 using MelveVo.Plugin.Marketplace.Skroutz.Domain;
 using Nop.Core;

@@ -25,13 +25,13 @@ public partial class SkroutzManager
         }
 
         var records = (await _skroutzOrderService.GetByIdsAsync(recordIds))
-            .Where(record => !forceAccept || record.State == SkroutzDefaults.OrderState.NEW && record.OrderId == 0)
+            .Where(record => !forceAccept || record.State == SkroutzDefaults.OrderStates.Open && record.OrderId == 0)
             .Take(SkroutzDefaults.MaxRowsPerAdminRequest)
             .ToList();
         result.Skipped = recordIds.Count - records.Count;
 
         //give a running import a short window to finish, then fall back to busy
-        if (!await b.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await OrderImportLock.WaitAsync(SkroutzDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -66,7 +66,7 @@ public partial class SkroutzManager
                     if (processResult.Success && forceAccept)
                     {
                         var updated = await _skroutzOrderService.GetByIdAsync(record.Id);
-                        if (updated != null && !updated.AcceptedOnUtc.HasValue && updated.State == SkroutzDefaults.OrderState.NEW)
+                        if (updated != null && !updated.AcceptedOnUtc.HasValue && updated.State == SkroutzDefaults.OrderStates.Open)
                             processResult = new OrderProcessResult { Error = updated.LastError ?? "The code was not accepted." };
                     }
 
@@ -94,7 +94,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            b.Release();
+            OrderImportLock.Release();
         }
 
         return result;
@@ -138,12 +138,12 @@ public partial class SkroutzManager
         }
 
         var records = (await _skroutzOrderService.GetByIdsAsync(recordIds))
-            .Where(record => record.State == SkroutzDefaults.OrderState.NEW && record.OrderId == 0)
+            .Where(record => record.State == SkroutzDefaults.OrderStates.Open && record.OrderId == 0)
             .Take(SkroutzDefaults.MaxRowsPerAdminRequest)
             .ToList();
         result.Skipped = recordIds.Count - records.Count;
 
-        if (!await b.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await OrderImportLock.WaitAsync(SkroutzDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -199,7 +199,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            b.Release();
+            OrderImportLock.Release();
         }
 
         return result;
@@ -243,7 +243,7 @@ public partial class SkroutzManager
     {
         var result = new SkroutzRunResult();
 
-        if (!await b.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await OrderImportLock.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -278,7 +278,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            b.Release();
+            OrderImportLock.Release();
         }
 
         return result;
@@ -304,7 +304,7 @@ public partial class SkroutzManager
         if (!string.IsNullOrEmpty(licenseError))
             return licenseError;
 
-        if (!await b.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await OrderImportLock.WaitAsync(SkroutzDefaults.ManualRunWait))
             return "An import is already running. Try again later.";
 
         try
@@ -320,7 +320,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            b.Release();
+            OrderImportLock.Release();
         }
     }
 
@@ -371,8 +371,8 @@ public partial class SkroutzManager
             var order = await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order != null)
             {
-                await DeleteAddressAsync(order.BillingAddressId);
-                await DeleteAddressAsync(order.ShippingAddressId);
+                await AnonymizeAddressAsync(order.BillingAddressId);
+                await AnonymizeAddressAsync(order.ShippingAddressId);
             }
 
             record.LastPayload = null;

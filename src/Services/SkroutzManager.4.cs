@@ -140,7 +140,7 @@ public partial class SkroutzManager
     public virtual async Task<SkroutzRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new SkroutzRunResult();
-        if (!await c.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await StatusSyncLock.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -161,7 +161,7 @@ public partial class SkroutzManager
             {
                 try
                 {
-                    await ReadBatchResultsAsync(account);
+                    await CheckSentBatchesAsync(account);
                     await SendChangedAsync(account, null, Math.Max(1, settings.PriceStockPerRun), false, result);
                 }
                 catch (Exception exception)
@@ -173,7 +173,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            c.Release();
+            StatusSyncLock.Release();
         }
 
         return result;
@@ -195,7 +195,7 @@ public partial class SkroutzManager
         var rows = await _productRowService.GetByIdsAsync(rowIds);
         var eligible = rows.Where(row => row.Status == SkroutzProductStatus.Included && string.IsNullOrEmpty(row.BatchId)).Take(SkroutzDefaults.MaxProductsPerBatch).ToList();
         result.Skipped = rowIds.Count - eligible.Count;
-        if (!await c.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await StatusSyncLock.WaitAsync(SkroutzDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -218,7 +218,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            c.Release();
+            StatusSyncLock.Release();
         }
 
         return result;

@@ -34,6 +34,7 @@ public partial class SkroutzManager
     private static readonly SemaphoreSlim WebhookLock = new SemaphoreSlim(1, 1);
     private static readonly SemaphoreSlim StatusSyncLock = new SemaphoreSlim(1, 1);
     private static readonly SemaphoreSlim SyncRunLock = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim FeedLock = new SemaphoreSlim(1, 1);
 
     #endregion
 
@@ -63,7 +64,7 @@ public partial class SkroutzManager
         {
             var errorTooBig = $"Invoice is {pdf.Length / 1024} KB which exceeds the marketplace limit ({SkroutzDefaults.MaxInvoiceBytes / (1024 * 1024)} MB)";
 
-            await FailInvoiceAsync(record, errorTooBig, retried: true);
+            await FailInvoiceAsync(record, errorTooBig, abandon: true);
             return (false, errorTooBig);
         }
 
@@ -90,7 +91,7 @@ public partial class SkroutzManager
                 response.FormatDetails(),
                 order.Id, 0, record.Code);
 
-            await FailInvoiceAsync(record, $"{SkroutzDefaults.InvoiceNotYetAvailableError} {response.Error}", retried: false);
+            await FailInvoiceAsync(record, $"{SkroutzDefaults.InvoiceNotYetAvailableError} {response.Error}", abandon: false);
             return (false, response.Error);
         }
 
@@ -186,7 +187,7 @@ public partial class SkroutzManager
                         result.Processed++;
                         try
                         {
-                            var (done, error) = await SendOrderShipmentAsync(account, record);
+                            var (done, error) = await TryShipOrderAsync(record, account);
                             if (!string.IsNullOrEmpty(error))
                                 result.Failed++;
                             else if (done)
@@ -227,7 +228,7 @@ public partial class SkroutzManager
                         catch (Exception ex)
                         {
                             result.Failed++;
-                            await FailInvoiceAsync(record, ex.Message, retried: false);
+                            await FailInvoiceAsync(record, ex.Message, abandon: false);
 
                             await _logService.LogAsync(account,
                                 SkroutzLogType.Invoice,
@@ -311,7 +312,7 @@ public partial class SkroutzManager
                     if (!invoiceOnly && record.ShipmentStatus != SkroutzShipmentStatus.NotRequired)
                     {
                         record.ShipmentAttempts = 0;
-                        var (shipmentDone, error) = await SendOrderShipmentAsync(account, record);
+                        var (shipmentDone, error) = await TryShipOrderAsync(record, account);
                         done |= shipmentDone;
 
                         if (!string.IsNullOrEmpty(error))
@@ -503,7 +504,7 @@ public partial class SkroutzManager
 
     }
 
-    protected class OrderProcessResult
+    public class OrderProcessResult
     {
         public bool Success { get; set; }
         public bool NotFound { get; set; }

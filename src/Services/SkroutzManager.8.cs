@@ -54,7 +54,7 @@ public partial class SkroutzManager
         var lineProducts = new List<(LineItemDto Line, Product Product, ProductAttributeCombination Combination)>();
         foreach (var line in activeLines)
         {
-            var resolved = await FindOrderItemProductAsync(account, line, allowCreate: true);
+            var resolved = await ResolveLocalProductAsync(line, account, createUnknown: true);
             if (resolved.Product == null)
             {
                 record.ImportStatus = SkroutzOrderImportStatus.Skipped;

@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             var unrecoverableRejections = new List<(RejectLineItem Rejection, string Description)>();
             foreach (var lineItem in order.LineItems ?? new List<LineItemDto>())
             {
-                var (product, combination) = await FindOrderItemProductAsync(account, lineItem, false);
+                var (product, combination) = await ResolveLocalProductAsync(lineItem, account, false);
 
                 if (orderItemByLineItemId.TryGetValue(lineItem.Id ?? string.Empty, out var orderItem))
                 {

@@ -135,7 +135,7 @@ public partial class SkroutzManager
     {
         var result = new SkroutzRunResult();
 
-        if (!await a.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await FeedLock.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -155,7 +155,7 @@ public partial class SkroutzManager
                 result.Processed++;
                 try
                 {
-                    await WriteFeedAsync(account);
+                    await GenerateFeedAsync(account);
                     result.Succeeded++;
                 }
                 catch (Exception exception)
@@ -169,7 +169,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            a.Release();
+            FeedLock.Release();
         }
 
         return result;
@@ -185,7 +185,7 @@ public partial class SkroutzManager
         if (File.Exists(GetFeedFilePath(account.Id, false)) && File.Exists(GetFeedFilePath(account.Id, true)))
             return (true, false);
 
-        if (!await a.WaitAsync(TimeSpan.Zero))
+        if (!await FeedLock.WaitAsync(TimeSpan.Zero))
             return (false, true);
 
         try
@@ -193,7 +193,7 @@ public partial class SkroutzManager
             if (!string.IsNullOrEmpty(await CheckLicenseAsync()))
                 return (false, false);
 
-            await WriteFeedAsync(account);
+            await GenerateFeedAsync(account);
 
             return (true, false);
         }
@@ -206,7 +206,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            a.Release();
+            FeedLock.Release();
         }
     }
 

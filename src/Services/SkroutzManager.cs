@@ -1,9 +1,7 @@
 using System.Globalization;
 using System.Xml;
 using MelveVo.Plugin.Marketplace.Skroutz.Api;
-using MelveVo.Plugin.Marketplace.Skroutz.Api.Products;
 using MelveVo.Plugin.Marketplace.Skroutz.Domain;
-using MelveVo.Plugin.Marketplace.Skroutz.Domain.Enums;
 using MelveVo.Plugin.Marketplace.Skroutz.Logger;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;

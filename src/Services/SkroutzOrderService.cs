@@ -212,12 +212,12 @@ public class SkroutzOrderService
 
     /// <summary>
     /// Counts records grouped by account id that are waiting for their initial import
-    /// (ImportStatusId == 5 AND State == "new").
+    /// (ImportStatusId == 5 AND State == "open").
     /// </summary>
     public virtual async Task<IDictionary<int, int>> GetWaitingCountsAsync()
     {
         return (await _skroutzOrderRepository.Table
-            .Where(x => x.ImportStatusId == 5 && x.State == "new")
+            .Where(x => x.ImportStatusId == 5 && x.State == SkroutzDefaults.OrderStates.Open)
             .GroupBy(x => x.AccountId)
             .Select(g => new { AccountId = g.Key, Count = g.Count() })
             .ToListAsync())

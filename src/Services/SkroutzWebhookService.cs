@@ -78,7 +78,7 @@ public class SkroutzWebhookService
     {
         return await _eventRepository.Table.AnyAsync(we =>
             we.AccountId == accountId
-            && we.StatusId == (int)WebhookEventStatus.Pending
+            && we.StatusId == (int)SkroutzWebhookEventStatus.Pending
             && we.Code == code
             && we.EventType == eventType
             && we.EventTimeUtc == eventTimeUtc);
@@ -94,8 +94,8 @@ public class SkroutzWebhookService
     {
         return await _eventRepository.Table
             .Where(we => we.AccountId == accountId
-                && (we.StatusId == (int)WebhookEventStatus.Pending
-                    || (we.StatusId == (int)WebhookEventStatus.ToBeRetried
+                && (we.StatusId == (int)SkroutzWebhookEventStatus.Pending
+                    || (we.StatusId == (int)SkroutzWebhookEventStatus.Failed
                         && we.NextAttemptOnUtc != null
                         && we.NextAttemptOnUtc <= utcNow)))
             .OrderBy(we => we.ReceivedOnUtc).ThenBy(we => we.Id)
@@ -149,7 +149,7 @@ public class SkroutzWebhookService
         var events = await _eventRepository.Table
             .Where(we => we.AccountId == accountId
                 && we.Code == code
-                && we.StatusId != (int)WebhookEventStatus.Pending
+                && we.StatusId != (int)SkroutzWebhookEventStatus.Pending
                 && we.Payload != null)
             .ToListAsync();
 

@@ -448,7 +448,7 @@ public class SkroutzAccountController : BaseAdminController
         var result = await _skroutzManager.GenerateFeedsAsync(account.Id, true);
         if (result.IsBusy || result.Errors.Any() || result.Succeeded == 0)
         {
-            var (message, _) = await _modelFactory.FormatRunResultAsync(result, SkroutzDefaults.ViewPathBase + "/AccountEdit.cshtml");
+            var (message, _) = await _modelFactory.FormatRunResultAsync(result, "Admin.Catalog.Products.Skroutz.GenerateFeed");
             return Json(new { success = false, message });
         }
 

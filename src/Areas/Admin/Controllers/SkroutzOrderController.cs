@@ -132,7 +132,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Controllers
                 .Select(item => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(item.Text, item.Value)).ToList();
             model.AvailableInvoiceStatuses.Insert(0, new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(allText, "0"));
 
-            return View($"{ValvoVio.Helper.PluginFolder}/Areas/Admin/Views/SkroutzOrder/List.cshtml", model);
+            return View($"~/Plugins/{PluginLog.Folder}/Areas/Admin/Views/SkroutzOrder/List.cshtml", model);
         }
 
         [HttpPost]
@@ -301,7 +301,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Controllers
                 .Select(item => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(item.Text, item.Value)).ToList();
             model.AvailableStatuses.Insert(0, new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(allText, "-1"));
 
-            return View($"{ValvoVio.Helper.PluginFolder}/Areas/Admin/Views/SkroutzWebhook/List.cshtml", model);
+            return View($"~/Plugins/{PluginLog.Folder}/Areas/Admin/Views/SkroutzWebhook/List.cshtml", model);
         }
 
         [HttpPost]

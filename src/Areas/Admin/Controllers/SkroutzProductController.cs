@@ -72,7 +72,7 @@ public class SkroutzProductController : BaseAdminController
 
         await _baseAdminModelFactory.PrepareCategoriesAsync(model.AvailableCategories, true);
 
-        return View("~/Plugins/Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/List.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/List.cshtml", model);
     }
 
     //products list
@@ -86,8 +86,8 @@ public class SkroutzProductController : BaseAdminController
                 () => new List<SkroutzProductModel>()));
 
         var rows = await _productRowService.SearchAsync(account.Id,
-            status: searchModel.StatusId > 0 ? searchModel.StatusId : null,
-            productName: searchModel.SearchText,
+            statusId: searchModel.StatusId > 0 ? searchModel.StatusId : null,
+            searchText: searchModel.SearchText,
             categoryId: searchModel.CategoryId > 0 ? searchModel.CategoryId : null,
             pageIndex: searchModel.Page - 1,
             pageSize: searchModel.PageSize);
@@ -180,7 +180,7 @@ public class SkroutzProductController : BaseAdminController
 
         await _baseAdminModelFactory.PrepareCategoriesAsync(model.AvailableCategories, true);
 
-        return View("~/Plugins/Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", model);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", model);
     }
 
     //add product popup list
@@ -240,7 +240,7 @@ public class SkroutzProductController : BaseAdminController
         searchModel.SetPopupGridPageSize();
         await _baseAdminModelFactory.PrepareCategoriesAsync(searchModel.AvailableCategories, true);
 
-        return View("~/Plugins/Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", searchModel);
+        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", searchModel);
     }
 
     //add single product (from product edit page)

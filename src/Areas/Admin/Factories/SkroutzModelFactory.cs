@@ -49,7 +49,7 @@ public class SkroutzModelFactory
 
     public virtual async Task<int> PrepareAccountsAsync(IList<SelectListItem> items, int accountId)
     {
-        IList<SkroutzAccount> accounts = await _accountService.GetAllAccountsAsync(tracked: false);
+        IList<SkroutzAccount> accounts = await _accountService.GetAllAccountsAsync(activeOnly: false);
         if (!accounts.Any(account => account.Id == accountId))
         {
             //try use active account first, fallback to the first account if no active account
