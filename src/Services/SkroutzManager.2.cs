@@ -301,4 +301,62 @@ public partial class SkroutzManager
             }
         }
     }
+
+    /// <summary>
+    /// Stores a received webhook event for the next import run
+    /// </summary>
+    /// <returns>HTTP status for the caller: 200 when stored or already stored, 400 when the body is not an event</returns>
+    public virtual async Task<int> StoreWebhookEventAsync(SkroutzAccount account, string body, string remoteIp)
+    {
+        WebhookPayload payload;
+        try
+        {
+            payload = Newtonsoft.Json.JsonConvert.DeserializeObject<WebhookPayload>(body ?? string.Empty);
+        }
+        catch (Newtonsoft.Json.JsonException)
+        {
+            payload = null;
+        }
+
+        var code = payload?.Order?.Value<string>("code")?.Trim();
+        if (string.IsNullOrWhiteSpace(payload?.EventType) || string.IsNullOrEmpty(code))
+            return 400;
+
+        var eventTimeUtc = ParseDate(payload.EventTime);
+        var utcNow = DateTime.UtcNow;
+
+        await WebhookLock.WaitAsync();
+        try
+        {
+            if (!await _webhookService.IsDuplicateAsync(account.Id, code, payload.EventType, eventTimeUtc))
+            {
+                //demo orders describe no real order: they are kept as received, never imported
+                var demo = code.StartsWith(SkroutzDefaults.DemoCodePrefix, StringComparison.InvariantCultureIgnoreCase);
+                await _webhookService.InsertAsync(new SkroutzWebhookEvent
+                {
+                    AccountId = account.Id,
+                    EventType = CommonHelper.EnsureMaximumLength(payload.EventType, 100),
+                    EventTimeUtc = eventTimeUtc,
+                    Code = CommonHelper.EnsureMaximumLength(code, 50),
+                    Payload = body,
+                    RemoteIp = CommonHelper.EnsureMaximumLength(remoteIp, 100),
+                    Status = demo ? SkroutzWebhookEventStatus.Processed : SkroutzWebhookEventStatus.Pending,
+                    ProcessedOnUtc = demo ? utcNow : null,
+                    ReceivedOnUtc = utcNow
+                });
+
+                await _logService.LogAsync(account, demo ? SkroutzLogType.Connection : SkroutzLogType.Webhook,
+                    demo ? SkroutzLogLevel.Success : SkroutzLogLevel.Info,
+                    $"Webhook event {payload.EventType} for order {code} received.", null, 0, 0, code);
+            }
+        }
+        finally
+        {
+            WebhookLock.Release();
+        }
+
+        await _accountService.UpdateStateAsync(account.Id, stored => stored.LastWebhookReceivedUtc = utcNow);
+
+        return 200;
+    }
 }

@@ -104,6 +104,9 @@ public partial class SkroutzManager
             ? skroutzCurrency.Rate / primaryCurrency.Rate
             : decimal.One;
 
+        //Skroutz amounts are in euro; the order keeps them in the primary store currency
+        decimal AdjustPrice(decimal amount) => Math.Round(amount / currencyRate, 2);
+
         var lineItemPrices = new List<(decimal UnitPriceInclTax, decimal UnitPriceExclTax, decimal PriceInclTax, decimal PriceExclTax)>();
         
         foreach (var (line, product, _) in lineProducts)

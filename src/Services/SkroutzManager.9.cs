@@ -216,5 +216,12 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
 
             return true;
         }
+
+        protected virtual async Task LogAcceptanceSkippedAsync(SkroutzOrder record, SkroutzAccount account, string reason)
+        {
+            await _logService.LogAsync(account, SkroutzLogType.Acceptance, SkroutzLogLevel.Info,
+                $"The order {record.Code} was not accepted automatically: {reason}.",
+                relatedObjectCode: record.Code);
+        }
     }
 }
