@@ -624,7 +624,7 @@ public class SkroutzDefaults
     /// <summary>
     /// Demo order change that makes Skroutz send the status webhook.
     /// </summary>
-    public static string DemoWebhookStatusValue => "state_change";
+    public static string DemoWebhookStatusValue => "accepted";
 
     /// <summary>
     /// File name prefix of uploaded invoices.

@@ -27,7 +27,7 @@ public partial class SkroutzManager
 
 		// Id-mapped products stay stable even if their SKU later changes.
 		if ((line.ShopVariationUid ?? line.Size?.ShopVariationUid)?.Trim() is string variationUid
-			&& variationUid.LastIndexOf('-') is var separator and > 0
+			&& variationUid.LastIndexOf('_') is var separator and > 0
 			&& int.TryParse(variationUid[(separator + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out var combinationId))
 		{
 			var row = await _productRowService.GetRowByUniqueIdAsync(account.Id, variationUid[..separator]);

@@ -1,6 +1,7 @@
 // Stand-in for the Skroutz marketplace API (Skroutz DX API), written from the plugin's calls in src/Services/SkroutzHttpClient.cs and the DTOs in src/Api; not the real service.
 using System.Globalization;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -24,8 +25,10 @@ var store = new Store
 store.Add(Store.DemoOrder());
 if (Opt("Orders") is { } ordersFile)
 {
-    var path = new[] { Path.GetFullPath(ordersFile), Path.Combine(app.Environment.ContentRootPath, ordersFile) }.FirstOrDefault(File.Exists)
-        ?? throw new FileNotFoundException("Orders file not found", ordersFile);
+    // `dotnet run` starts the app in the project folder, so a relative path is tried against the caller's folder ($PWD) first.
+    var folders = new[] { Environment.GetEnvironmentVariable("PWD"), Environment.CurrentDirectory, app.Environment.ContentRootPath }.Where(folder => !string.IsNullOrEmpty(folder)).Distinct().ToList();
+    var path = folders.Select(folder => Path.GetFullPath(ordersFile, folder)).FirstOrDefault(File.Exists)
+        ?? throw new FileNotFoundException($"Orders file not found (looked in {string.Join(", ", folders)})", ordersFile);
     var parsed = JsonNode.Parse(File.ReadAllText(path), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
     if (parsed is not JsonArray list)
         throw new InvalidDataException($"{path}: expected a JSON array of orders");
@@ -67,7 +70,7 @@ void PostWebhook(string eventType, JsonObject order, JsonObject changes, string 
     };
     if (changes != null)
         payload["changes"] = changes;
-    var json = payload.ToJsonString();
+    var json = payload.ToJsonString(Api.Json);
     _ = Task.Run(async () =>
     {
         try
@@ -587,7 +590,9 @@ class Store
 /// <summary>Response and request helpers; errors use the body SkroutzHttpClient.ParseError reads: {"error":[{"code","messages"}]}.</summary>
 static class Api
 {
-    public static IResult Ok(JsonObject body) => Results.Text(body.ToJsonString(), "application/json; charset=utf-8", null, 200);
+    public static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    public static IResult Ok(JsonObject body) => Results.Text(body.ToJsonString(Json), "application/json; charset=utf-8", null, 200);
 
     public static IResult Success(string message) => Ok(new JsonObject { ["success"] = true, ["message"] = message });
 
@@ -601,7 +606,7 @@ static class Api
                 ["code"] = group.Key,
                 ["messages"] = new JsonArray(group.Select(error => (JsonNode)JsonValue.Create(error.Message)).ToArray())
             }).ToArray());
-        return Results.Text(new JsonObject { ["error"] = list }.ToJsonString(), "application/json; charset=utf-8", null, status);
+        return Results.Text(new JsonObject { ["error"] = list }.ToJsonString(Json), "application/json; charset=utf-8", null, status);
     }
 
     public static IResult NotFound(string code) => Error(404, "order_not_found", $"Order {code} not found");
