@@ -77,8 +77,7 @@ public class SkroutzPlugin : BasePlugin, IWidgetPlugin
                     Name = name,
                     Type = type,
                     Seconds = seconds,
-                    Enabled = true,
-                    LastEnabledUtc = DateTime.UtcNow
+                    Enabled = true
                 });
         }
 

@@ -177,9 +177,9 @@ public class SkroutzController : BaseAdminController
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-    public async Task<IActionResult> Logs()
+    public async Task<IActionResult> Logs(int? orderId = null, int? productId = null)
     {
-        var searchModel = new LogSearchModel();
+        var searchModel = new LogSearchModel { OrderId = orderId, ProductId = productId };
         searchModel.AvailableAccounts.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.Common.All"), "0"));
         foreach (var account in await _accountService.GetAllAccountsAsync(false))
             searchModel.AvailableAccounts.Add(new SelectListItem(SkroutzModelFactory.GetAccountDisplayName(account), account.Id.ToString()));
