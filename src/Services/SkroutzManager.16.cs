@@ -5,7 +5,6 @@ using System.Xml;
 using MelveVo.Plugin.Marketplace.Skroutz.Data;
 using MelveVo.Plugin.Marketplace.Skroutz.Domain;
 using Nop.Core;
-using Nop.Core.Http;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Directory;

@@ -15,7 +15,6 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
-using Nop.Services.Vendors;
 
 namespace MelveVo.Plugin.Marketplace.Skroutz.Services;
 

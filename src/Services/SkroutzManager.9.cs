@@ -9,7 +9,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Media;
 using Nop.Services.Catalog;
-using Nop.Services.Installation;
 using Nop.Services.Logging;
 using Nop.Services.Media;
 using Nop.Services.Plugins;

@@ -182,7 +182,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         /// <summary>
         /// Returns (AccountId, StatusId, Count) tuples for summary cards.
         /// </summary>
-        public virtual async Task<IList<(int AccountId, SkroutzProductStatus StatusId, int Count)>> GetStatusCountsAsync()
+        public virtual async Task<IList<(int AccountId, SkroutzProductStatus Status, int Count)>> GetStatusCountsAsync()
         {
             var grouped = await _rowRepository.Table
                 .GroupBy(x => new { x.AccountId, x.StatusId })

@@ -149,10 +149,10 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Controllers
                 invoiceStatusId: searchModel.InvoiceStatusId > 0 ? searchModel.InvoiceStatusId : null,
                 code: searchModel.Code,
                 orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
-                createdFromUtc: searchModel.PlacedFrom.HasValue
+                placedFromUtc: searchModel.PlacedFrom.HasValue
                     ? _dateTimeHelper.ConvertToUtcTime(searchModel.PlacedFrom.Value, timeZoneInfo)
                     : null,
-                createdToUtc: searchModel.PlacedTo.HasValue
+                placedToUtc: searchModel.PlacedTo.HasValue
                     ? _dateTimeHelper.ConvertToUtcTime(searchModel.PlacedTo.Value, timeZoneInfo).AddDays(1)
                     : null,
                 pageIndex: searchModel.Page - 1, pageSize: searchModel.PageSize);
