@@ -17,6 +17,11 @@ public static class HostSeed
     public static async Task<bool> SeedAsync(IServiceProvider services, string storeUrl)
     {
         IRepository<T> Repository<T>() where T : Nop.Core.BaseEntity => services.GetRequiredService<IRepository<T>>();
+        async Task InsertAllAsync<T>(IEnumerable<T> entities) where T : Nop.Core.BaseEntity
+        {
+            foreach (var entity in entities)
+                await Repository<T>().InsertAsync(entity);
+        }
 
         if (Repository<Store>().Table.Any())
             return false;
@@ -28,7 +33,7 @@ public static class HostSeed
         await Repository<Currency>().InsertAsync(euro);
         await services.GetRequiredService<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = euro.Id });
         await Repository<Country>().InsertAsync(new Country { Name = "Greece", TwoLetterIsoCode = "GR" });
-        await Repository<MeasureWeight>().InsertAsync(new List<MeasureWeight>
+        await InsertAllAsync(new List<MeasureWeight>
         {
             new() { Name = "kg(s)", SystemKeyword = "kg", Ratio = 1 },
             new() { Name = "gram(s)", SystemKeyword = "grams", Ratio = 1000 }
@@ -40,7 +45,7 @@ public static class HostSeed
             new() { Name = "Registered", SystemName = NopCustomerDefaults.RegisteredRoleName, Active = true, IsSystemRole = true },
             new() { Name = "Guests", SystemName = NopCustomerDefaults.GuestsRoleName, Active = true, IsSystemRole = true }
         };
-        await Repository<CustomerRole>().InsertAsync(roles);
+        await InsertAllAsync(roles);
         var admin = new Customer { CustomerGuid = Guid.NewGuid(), Email = HostSetup.AdminEmail, Username = HostSetup.AdminEmail, Active = true, CreatedOnUtc = DateTime.UtcNow };
         await Repository<Customer>().InsertAsync(admin);
         await Repository<CustomerCustomerRoleMapping>().InsertAsync(new CustomerCustomerRoleMapping { CustomerId = admin.Id, CustomerRoleId = roles[0].Id });
@@ -61,8 +66,8 @@ public static class HostSeed
             NewProduct("Denim jacket", "SKU-2001", "5201234567913", 79.00m, 0)
         };
         products[2].ManageInventoryMethod = ManageInventoryMethod.ManageStockByAttributes;
-        await Repository<Product>().InsertAsync(products);
-        await Repository<ProductCategory>().InsertAsync(products.Select(product => new ProductCategory { ProductId = product.Id, CategoryId = category.Id }).ToList());
+        await InsertAllAsync(products);
+        await InsertAllAsync(products.Select(product => new ProductCategory { ProductId = product.Id, CategoryId = category.Id }));
 
         //the jacket comes in sizes: one combination per size value
         var size = new ProductAttribute { Name = "Size" };

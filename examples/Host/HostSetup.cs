@@ -64,6 +64,7 @@ public static class HostSetup
 
     public static async Task ConfigureAsync(WebApplication app)
     {
+        EngineContext.Current.ServiceProvider = app.Services;
         NopMigrationRunner.MigrateUp(ConnectionString(app.Configuration, app.Environment), typeof(BaseEntity).Assembly, typeof(SkroutzPlugin).Assembly);
 
         using (var scope = app.Services.CreateScope())

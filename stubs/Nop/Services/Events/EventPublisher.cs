@@ -1,13 +1,9 @@
 // Stand-in for nopCommerce: the event publisher; written from the plugin's calls.
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Events;
 using Nop.Services.Logging;
 
 namespace Nop.Services.Events;
-
-public interface IEventPublisher
-{
-    Task PublishAsync<TEvent>(TEvent @event);
-}
 
 /// <summary>Hands the event to every IConsumer&lt;TEvent&gt; registered in the container; a failing consumer is logged, the others still run.</summary>
 public class EventPublisher(IServiceProvider serviceProvider) : IEventPublisher

@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce: fills the admin dropdown lists; written from the plugin's calls.
-using LinqToDB;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;

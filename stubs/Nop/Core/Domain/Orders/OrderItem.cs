@@ -1,0 +1,25 @@
+// Stand-in for nopCommerce: an order line; written from the plugin's calls.
+namespace Nop.Core.Domain.Orders;
+
+public class OrderItem : BaseEntity
+{
+    public Guid OrderItemGuid { get; set; }
+    public int OrderId { get; set; }
+    public int ProductId { get; set; }
+    public int Quantity { get; set; }
+    public decimal UnitPriceInclTax { get; set; }
+    public decimal UnitPriceExclTax { get; set; }
+    public decimal PriceInclTax { get; set; }
+    public decimal PriceExclTax { get; set; }
+    public decimal DiscountAmountInclTax { get; set; }
+    public decimal DiscountAmountExclTax { get; set; }
+    public decimal OriginalProductCost { get; set; }
+    public string AttributeDescription { get; set; }
+    public string AttributesXml { get; set; }
+    public int DownloadCount { get; set; }
+    public bool IsDownloadActivated { get; set; }
+    public int? LicenseDownloadId { get; set; }
+    public decimal? ItemWeight { get; set; }
+    public DateTime? RentalStartDateUtc { get; set; }
+    public DateTime? RentalEndDateUtc { get; set; }
+}
