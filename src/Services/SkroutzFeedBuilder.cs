@@ -617,7 +617,7 @@ public class SkroutzFeedBuilder
         async Task WriteString(string name, string value)
         {
             await writer.WriteStartElementAsync(null, name, null);
-            await writer.WriteCDataAsync(CleanText(value).Replace("]]>", "]]]]><![CDATA[>"));
+            await writer.WriteCDataAsync(CleanText(value));
             await writer.WriteEndElementAsync();
         }
 
