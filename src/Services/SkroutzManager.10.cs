@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             // skip cancelled orders in Skroutz, to save in our system. it is just unnecessary
             if (
                 record.ImportStatus == SkroutzOrderImportStatus.Skipped &&
-                record.LastError?.StartsWith("Cancelled", StringComparison.InvariantCulture) == true
+                record.LastError?.StartsWith("Canceled", StringComparison.InvariantCulture) == true
             ) {
                 return (null, false);
             }
