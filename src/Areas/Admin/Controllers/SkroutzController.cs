@@ -180,13 +180,14 @@ public class SkroutzController : BaseAdminController
     public async Task<IActionResult> Logs(int? orderId = null, int? productId = null)
     {
         var searchModel = new LogSearchModel { OrderId = orderId, ProductId = productId };
-        searchModel.AvailableAccounts.Add(new SelectListItem(await _localizationService.GetResourceAsync("Admin.Common.All"), "0"));
+        var allText = await _localizationService.GetResourceAsync("Admin.Common.All");
+        searchModel.AvailableAccounts.Add(new SelectListItem(allText, "0"));
         foreach (var account in await _accountService.GetAllAccountsAsync(false))
             searchModel.AvailableAccounts.Add(new SelectListItem(SkroutzModelFactory.GetAccountDisplayName(account), account.Id.ToString()));
         searchModel.AvailableLogTypes = await SkroutzLogType.Task.ToSelectListAsync(false);
-        searchModel.AvailableLogTypes.Insert(0, new SelectListItem(await _localizationService.GetResourceAsync("Admin.Common.All"), "0"));
+        searchModel.AvailableLogTypes.Insert(0, new SelectListItem(allText, "0"));
         searchModel.AvailableLogLevels = await SkroutzLogLevel.Info.ToSelectListAsync(false);
-        searchModel.AvailableLogLevels.Insert(0, new SelectListItem(await _localizationService.GetResourceAsync("Admin.Common.All"), "0"));
+        searchModel.AvailableLogLevels.Insert(0, new SelectListItem(allText, "0"));
         searchModel.SetGridPageSize();
 
         return View(SkroutzDefaults.ViewPathBase + "/Logs.cshtml", searchModel);
