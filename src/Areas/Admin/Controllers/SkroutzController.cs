@@ -186,7 +186,7 @@ public class SkroutzController : BaseAdminController
             searchModel.AvailableAccounts.Add(new SelectListItem(SkroutzModelFactory.GetAccountDisplayName(account), account.Id.ToString()));
         searchModel.AvailableLogTypes = await SkroutzLogType.Task.ToSelectListAsync(false);
         searchModel.AvailableLogTypes.Insert(0, new SelectListItem(allText, "0"));
-        searchModel.AvailableLogLevels = await SkroutzLogLevel.Info.ToSelectListAsync(false);
+        searchModel.AvailableLogLevels = (await SkroutzLogLevel.Info.ToSelectListAsync(false)).DistinctBy(item => item.Value).ToList();
         searchModel.AvailableLogLevels.Insert(0, new SelectListItem(allText, "0"));
         searchModel.SetGridPageSize();
 
