@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Marketplace.Skroutz;
 using MelveVo.Plugin.Marketplace.Skroutz.Domain;
 using MelveVo.Plugin.Marketplace.Skroutz.Services;
@@ -30,7 +31,7 @@ public class AdminTests(SkroutzFixture fixture)
         var original = await LoadSettingsAsync();
         Dictionary<string, string> Form(int maxAttempts) => new()
         {
-            ["showDebugInfo"] = "true", ["LogModeId"] = "0", ["LogRetentionDays"] = "11", ["PiiRetentionDays"] = "30",
+            ["showDebugInfo"] = "true", ["LogRetentionDays"] = "11", ["PiiRetentionDays"] = "30",
             ["MaxAttempts"] = maxAttempts.ToString(), ["WebhookEventsPerRun"] = "50", ["ReconcileOrdersPerRun"] = "60",
             ["ReconcileIntervalMinutes"] = "15", ["PriceStockPerRun"] = "70", ["WebhookMaxBodyKb"] = "128",
             ["AllowedWebhookIps"] = original.AllowedWebhookIps, ["save"] = "save"
@@ -57,6 +58,10 @@ public class AdminTests(SkroutzFixture fixture)
     [Fact]
     public async Task LogListFiltersByLevel()
     {
+        var page = await fixture.Client.GetStringAsync(SkroutzDefaults.Admin.LogsRoute);
+        var levelFilter = Regex.Match(page, "<select[^>]*LogLevelId.*?</select>", RegexOptions.Singleline).Value;
+        Assert.Equal(Enum.GetValues<SkroutzLogLevel>().Distinct().Count() + 1, Regex.Matches(levelFilter, "<option").Count);
+
         var text = "log-filter " + Guid.NewGuid().ToString("N");
         await using (var scope = fixture.Scope())
             foreach (var level in new[] { SkroutzLogLevel.Info, SkroutzLogLevel.Warning, SkroutzLogLevel.Error, SkroutzLogLevel.Warning })
