@@ -63,9 +63,11 @@ public partial class SkroutzManager
 
                     var variation = result?.Variations?.FirstOrDefault(item => string.Equals(item.Status, "error", StringComparison.InvariantCultureIgnoreCase));
 
-                    if (string.Equals(result?.Status, "error", StringComparison.InvariantCultureIgnoreCase) || variation != null)
+                    if (result == null || string.Equals(result.Status, "error", StringComparison.InvariantCultureIgnoreCase) || variation != null)
                     {
-                        var message = string.Equals(result.Status, "error", StringComparison.InvariantCultureIgnoreCase)
+                        var message = result == null
+                            ? $"Skroutz did not report the product in batch {batchId}."
+                            : string.Equals(result.Status, "error", StringComparison.InvariantCultureIgnoreCase)
                             ? result.Message
                             : $"Variation {variation.VariationId}: {variation.Message}";
 
@@ -76,7 +78,7 @@ public partial class SkroutzManager
                         continue;
                     }
 
-                    // Answered success, or absent from the response entirely.
+                    // Answered success.
                     row.BatchId = null;
                     row.BatchSentOnUtc = null;
                     row.Attempts = 0;

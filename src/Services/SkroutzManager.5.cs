@@ -12,8 +12,8 @@ public partial class SkroutzManager
     #region Shipping
 
     /// <summary>
-    /// Creates a shipment holding all order items, using the first tracking code
-    /// as its tracking number.
+    /// Creates a shipment holding the order item quantities that no shipment holds yet,
+    /// using the first tracking code as its tracking number.
     /// </summary>
     protected virtual async Task<Shipment> CreateShipmentAsync(SkroutzOrder record, Order order)
     {
@@ -21,19 +21,22 @@ public partial class SkroutzManager
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
+        var quantities = new Dictionary<int, int>();
+        foreach (var orderItem in orderItems)
+            quantities[orderItem.Id] = await _orderService.GetTotalNumberOfItemsCanBeAddedToShipmentAsync(orderItem);
 
         var shipment = new Shipment
         {
             OrderId = order.Id,
             TrackingNumber = codes.FirstOrDefault(),
             AdminComment = CommonHelper.EnsureMaximumLength($"Skroutz • Voucher: {record.CourierVoucherUrl}. Tracking: {record.TrackingCodes}", 4000),
-            TotalWeight = orderItems.Sum(item => (item.ItemWeight ?? 0) * item.Quantity),
+            TotalWeight = orderItems.Sum(item => (item.ItemWeight ?? 0) * quantities[item.Id]),
             CreatedOnUtc = DateTime.UtcNow
         };
 
         await _shipmentService.InsertShipmentAsync(shipment);
 
-        foreach (var orderItem in orderItems)
+        foreach (var orderItem in orderItems.Where(item => quantities[item.Id] > 0))
         {
             var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
 
@@ -41,7 +44,7 @@ public partial class SkroutzManager
             {
                 ShipmentId = shipment.Id,
                 OrderItemId = orderItem.Id,
-                Quantity = orderItem.Quantity,
+                Quantity = quantities[orderItem.Id],
                 WarehouseId = product?.WarehouseId ?? 0
             });
         }

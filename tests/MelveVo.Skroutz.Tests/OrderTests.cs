@@ -89,7 +89,7 @@ public class OrderTests(SkroutzFixture fixture)
     public async Task OpenOrderIsAcceptedAndImportedOnce()
     {
         const string code = "250301-1000001";
-        var (account, record) = await ImportAsync(code);
+        var (account, record) = await ImportAsync(code, a => a.CreateShipmentFromVoucher = true);
         await using var scope = fixture.Scope();
         Assert.True((await Get<SkroutzManager>(scope).ProcessOrderAsync(account, code, "test")).Success);
         Assert.Equal("accepted", (string)(await ApiOrderAsync(code))["state"]);
@@ -106,6 +106,19 @@ public class OrderTests(SkroutzFixture fixture)
         Assert.Equal(Get<IRepository<ProductAttributeCombination>>(scope).Table.Single(c => c.Sku == "SKU-2001-M").AttributesXml, items.Single(i => i.ProductId == 3).AttributesXml);
         Assert.Contains(Notes(scope, order.Id), n => n.Contains("Please ring twice"));
         Assert.Single(Get<IRepository<OrderNote>>(scope).Table.AsEnumerable(), n => n.Note.Contains($"Skroutz #{code}."));
+
+        //one mug shipped by hand before the voucher: the voucher's shipment holds the rest
+        var shipment = new Shipment { OrderId = order.Id, CreatedOnUtc = DateTime.UtcNow };
+        await Get<IShipmentService>(scope).InsertShipmentAsync(shipment);
+        await Get<IShipmentService>(scope).InsertShipmentItemAsync(new ShipmentItem { ShipmentId = shipment.Id, OrderItemId = items.Single(i => i.ProductId == 1).Id, Quantity = 1 });
+        using var api = new HttpClient();
+        api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", SkroutzFixture.ApiToken);
+        (await api.PostAsync($"{fixture.ApiUrl}/orders/{code}/tracking_details", new StringContent("{\"tracking_details\":[{\"courier\":\"acs\",\"tracking_code\":\"ACS7000000001\"}]}",
+            System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+        Assert.True((await Get<SkroutzManager>(scope).ProcessOrderAsync(account, code, "test")).Success);
+        var shipmentItems = Get<IRepository<ShipmentItem>>(scope).Table.ToList();
+        Assert.Equal(2, (await Get<IShipmentService>(scope).GetShipmentsByOrderIdAsync(order.Id)).Count);
+        Assert.All(items, i => Assert.Equal(i.Quantity, shipmentItems.Where(si => si.OrderItemId == i.Id).Sum(si => si.Quantity)));
     }
 
     [Theory]

@@ -227,11 +227,17 @@ public class PriceStockTests(SkroutzFixture fixture)
             Assert.Equal(1, checkedRows[0].Attempts);
             Assert.Contains("did not complete", checkedRows[0].LastError);
             Assert.All(checkedRows.Skip(1), row => Assert.NotNull(row.BatchId));
+            //a row of the batch that its results leave out
+            var omitted = (await AddRowsAsync(account, 4))[0];
+            (omitted.BatchId, omitted.BatchSentOnUtc) = (checkedRows[1].BatchId, checkedRows[1].BatchSentOnUtc);
+            await fixture.Get<SkroutzProductService>(scope).UpdateAsync(omitted);
+            rows.Add(omitted);
 
             await Task.Delay(TimeSpan.FromSeconds(3.2));
             await manager.CheckSentBatches(account);
             checkedRows = await ReloadAsync(rows);
-            Assert.Equal((0, 1), (checkedRows[1].Attempts, checkedRows[2].Attempts));
+            Assert.Equal((0, 1, 1), (checkedRows[1].Attempts, checkedRows[2].Attempts, checkedRows[3].Attempts));
+            Assert.Contains("did not report", checkedRows[3].LastError);
             Assert.All(checkedRows.Skip(1), row => Assert.Null(row.BatchId));
             Assert.Null(checkedRows[1].LastError);
             Assert.Equal("Batch failed. product not found", checkedRows[2].LastError);

@@ -24,6 +24,9 @@ public interface IOrderService
 
     /// <summary>Whether a shippable item of the order is not yet fully in shipments.</summary>
     Task<bool> HasItemsToAddToShipmentAsync(Order order);
+
+    /// <summary>The quantity of the order item that no shipment holds yet.</summary>
+    Task<int> GetTotalNumberOfItemsCanBeAddedToShipmentAsync(OrderItem orderItem);
 }
 
 public class OrderService(IRepository<Order> orderRepository,
@@ -65,14 +68,19 @@ public class OrderService(IRepository<Order> orderRepository,
             if (product is null || !product.IsShipEnabled)
                 continue;
 
-            var shipped = await (from si in shipmentItemRepository.Table
-                                 join s in shipmentRepository.Table on si.ShipmentId equals s.Id
-                                 where s.OrderId == order.Id && si.OrderItemId == item.Id
-                                 select si.Quantity).ToListAsync();
-            if (shipped.Sum() < item.Quantity)
+            if (await GetTotalNumberOfItemsCanBeAddedToShipmentAsync(item) > 0)
                 return true;
         }
 
         return false;
+    }
+
+    public async Task<int> GetTotalNumberOfItemsCanBeAddedToShipmentAsync(OrderItem orderItem)
+    {
+        var shipped = await (from si in shipmentItemRepository.Table
+                             join s in shipmentRepository.Table on si.ShipmentId equals s.Id
+                             where s.OrderId == orderItem.OrderId && si.OrderItemId == orderItem.Id
+                             select si.Quantity).ToListAsync();
+        return Math.Max(0, orderItem.Quantity - shipped.Sum());
     }
 }
