@@ -1,5 +1,5 @@
 // Stand-in for nopCommerce: async queries over IQueryable; written from the plugin's calls.
-// In namespace System.Linq because the plugin calls them with no other using in scope (SkroutzManager.11.cs).
+// In namespace System.Linq because the plugin calls them with no other using in scope (SkroutzManager.LocalProducts.cs).
 using LinqToDB.Async;
 using Nop.Core;
 
