@@ -53,9 +53,9 @@ public partial class SkroutzManager
                 var results = (response.Data?.Results ?? new List<BatchResult>()).Where(item => !string.IsNullOrEmpty(item.ProductId))
                     .GroupBy(item => item.ProductId).ToDictionary(group => group.Key, group => group.First());
 
-                var confirmed = new List<string>();
+                var errorLines = new List<string>();
                 var failed = new List<SkroutzProduct>();
-                var unanswered = new List<SkroutzProduct>();
+                var succeededRows = new List<SkroutzProduct>();
 
                 foreach (var row in rows)
                 {
@@ -71,7 +71,7 @@ public partial class SkroutzManager
                             ? result.Message
                             : $"Variation {variation.VariationId}: {variation.Message}";
 
-                        confirmed.Add($"{row.UniqueId}: {message}");
+                        errorLines.Add($"{row.UniqueId}: {message}");
                         row.LastError = message;
                         failed.Add(row);
 
@@ -85,19 +85,19 @@ public partial class SkroutzManager
                     row.NextAttemptOnUtc = null;
                     row.LastError = null;
 
-                    unanswered.Add(row);
+                    succeededRows.Add(row);
                 }
 
-                await _productRowService.UpdateAsync(unanswered);
+                await _productRowService.UpdateAsync(succeededRows);
 
                 foreach (var row in failed)
                     await FailRowsAsync(new List<SkroutzProduct> { row }, row.LastError);
 
-                if (confirmed.Any())
+                if (errorLines.Any())
                 {
                     await _logService.LogAsync(account, SkroutzLogType.PriceStock, SkroutzLogLevel.Warning,
-                        $"Skroutz confirmed batch {batchId}: {confirmed.Count} of {rows.Count} products had errors.",
-                        string.Join(Environment.NewLine, confirmed.Take(500)), batchId: batchId);
+                        $"Skroutz confirmed batch {batchId}: {errorLines.Count} of {rows.Count} products had errors.",
+                        string.Join(Environment.NewLine, errorLines.Take(500)), batchId: batchId);
                 }
                 else
                 {

@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
 {
     public partial class SkroutzManager
     {
-        private async Task ProcessAcceptedRejectedOrderAsync(SkroutzHttpClient apiClient, SkroutzAccount account, SkroutzOrder record, SkroutzOrderDto order, bool stateChanged)
+        private async Task ApplyCancellationAsync(SkroutzAccount account, SkroutzOrder record, SkroutzOrderDto order, bool stateChanged)
         {
             record.ShipmentStatus = SkroutzShipmentStatus.NotRequired;
             if (record.InvoiceStatus != SkroutzInvoiceStatus.Sent)

@@ -38,9 +38,9 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             var temporaryXmlPath = physicalPath + ".tmp";
             var zipPath = GetFeedFilePath(account.Id, true);
             var temporaryZipPath = zipPath + ".tmp";
-            var utcNow = _dateTimeHelper.ConvertToUserTime(DateTime.UtcNow, TimeZoneInfo.Utc, _dateTimeHelper.DefaultStoreTimeZone);
+            var storeNow = _dateTimeHelper.ConvertToUserTime(DateTime.UtcNow, TimeZoneInfo.Utc, _dateTimeHelper.DefaultStoreTimeZone);
             var written = 0;
-            var written2 = 0;
+            var writtenWithVariations = 0;
             var skipped = 0;
 
             try
@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                     Indent = true
                 }))
                 {
-                    await _feedBuilder.WriteStartAsync(xml, utcNow);
+                    await _feedBuilder.WriteStartAsync(xml, storeNow);
 
                     var lastRowId = 0;
                     while (true)
@@ -83,7 +83,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                                     await _feedBuilder.WriteProductAsync(xml, feedProduct);
                                     written++;
                                     if (feedProduct.Variations.Any())
-                                        written2++;
+                                        writtenWithVariations++;
 
                                     ApplyIncluded(account, row, feedProduct, checkDateUtc);
                                     toUpdate.Add(row);
@@ -166,7 +166,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             await _logService.LogAsync(account,
                 SkroutzLogType.Feed,
                 skipped > 0 ? SkroutzLogLevel.Warning : SkroutzLogLevel.Information,
-                $"Feed generated. Included products: {written}; variations: {written2}; skipped: {skipped}; size: {size / 1024} KB; duration: {sw.ElapsedMilliseconds} ms.",
+                $"Feed generated. Included products: {written}; variations: {writtenWithVariations}; skipped: {skipped}; size: {size / 1024} KB; duration: {sw.ElapsedMilliseconds} ms.",
                 details.Length > 0 ? details.ToString().TrimEnd() : null);
 
             return (written, skipped);

@@ -8,15 +8,15 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
 {
     public partial class SkroutzManager
     {
-        private async Task<(Order Order, bool Created)> ProcessOrderAsync(
+        private async Task<(Order Order, bool Created)> EnsureNopOrderAsync(
             SkroutzAccount account,
             SkroutzOrder record,
             SkroutzOrderDto order)
         {
             if (record.OrderId > 0)
             {
-                var order2 = await _orderService.GetOrderByIdAsync(record.OrderId);
-                return (order2 is { Deleted: false } ? order2 : null, false);
+                var existingOrder = await _orderService.GetOrderByIdAsync(record.OrderId);
+                return (existingOrder is { Deleted: false } ? existingOrder : null, false);
             }
 
             // skip cancelled orders in Skroutz, to save in our system. it is just unnecessary
@@ -27,8 +27,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                 return (null, false);
             }
 
-            var newOrder = await ImportOrderAsync(record, account, order);
-            return (newOrder, true);
+            return (await ImportOrderAsync(record, account, order), true);
         }
     }
 }

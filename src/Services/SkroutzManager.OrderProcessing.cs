@@ -85,11 +85,11 @@ public partial class SkroutzManager
                     break;
 
                 case MarketplaceOrderStates.Accepted:
-                    var (acceptedOrder, acceptedMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
+                    var (acceptedOrder, acceptedOrderCreated) = await EnsureNopOrderAsync(account, order, orderDto);
                     if (acceptedOrder != null)
                     {
-                        await ApplyVoucherAsync(account, order, acceptedOrder, orderDto, changes, acceptedMagicNumberGenerated);
-                        if (!changes.IsNew && !acceptedMagicNumberGenerated
+                        await ApplyVoucherAsync(account, order, acceptedOrder, orderDto, changes, acceptedOrderCreated);
+                        if (!changes.IsNew && !acceptedOrderCreated
                             && (order.PickupWindowFromUtc != changes.PreviousPickupFromUtc || order.PickupWindowToUtc != changes.PreviousPickupToUtc || order.DispatchUntilUtc != changes.PreviousDispatchUntilUtc))
                             await AddOrderNoteAsync(acceptedOrder.Id, $"Skroutz pickup window: {orderDto.PickupWindow?.From} - {orderDto.PickupWindow?.To}; dispatch until: {orderDto.DispatchUntil}");
                     }
@@ -97,12 +97,12 @@ public partial class SkroutzManager
                     break;
 
                 case MarketplaceOrderStates.Dispatched:
-                    var (dispatchedOrder, dispatchedMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
+                    var (dispatchedOrder, dispatchedOrderCreated) = await EnsureNopOrderAsync(account, order, orderDto);
                     if (dispatchedOrder != null)
                     {
-                        await ApplyVoucherAsync(account, order, dispatchedOrder, orderDto, changes, dispatchedMagicNumberGenerated);
+                        await ApplyVoucherAsync(account, order, dispatchedOrder, orderDto, changes, dispatchedOrderCreated);
                         await ShipNopOrderAsync(account, order, dispatchedOrder);
-                        if (stateChanged || dispatchedMagicNumberGenerated)
+                        if (stateChanged || dispatchedOrderCreated)
                             await AddOrderNoteAsync(dispatchedOrder.Id, "Order dispatched via marketplace.");
                     }
 
@@ -110,17 +110,17 @@ public partial class SkroutzManager
 
                 case MarketplaceOrderStates.Delivered:
                 case MarketplaceOrderStates.PartiallyDelivered:
-                    var (deliveredOrder, deliveredMagicNumberGenerated) = await ProcessOrderAsync(account, order, orderDto);
+                    var (deliveredOrder, deliveredOrderCreated) = await EnsureNopOrderAsync(account, order, orderDto);
                     if (deliveredOrder != null)
                     {
                         if (order.State == MarketplaceOrderStates.Delivered)
                         {
-                            await ApplyVoucherAsync(account, order, deliveredOrder, orderDto, changes, deliveredMagicNumberGenerated);
+                            await ApplyVoucherAsync(account, order, deliveredOrder, orderDto, changes, deliveredOrderCreated);
                             await ShipNopOrderAsync(account, order, deliveredOrder);
                             await DeliverNopOrderAsync(order, deliveredOrder);
                         }
 
-                        if (stateChanged || deliveredMagicNumberGenerated)
+                        if (stateChanged || deliveredOrderCreated)
                             await AddOrderNoteAsync(deliveredOrder.Id, $"Order delivered via marketplace: {order.State.Replace('_', ' ')}");
                     }
 
@@ -130,7 +130,7 @@ public partial class SkroutzManager
                 case MarketplaceOrderStates.Refused:
                 case MarketplaceOrderStates.Expired:
                     if (stateChanged || order.OrderId > 0)
-                        await ProcessAcceptedRejectedOrderAsync(_skroutzHttpClient, account, order, orderDto, stateChanged);
+                        await ApplyCancellationAsync(account, order, orderDto, stateChanged);
 
                     break;
 

@@ -38,7 +38,7 @@ public partial class SkroutzManager
                 try
                 {
                     List<VariationUpdate> variations = null;
-                    var stock = (await _feedBuilder.GetStockAsync(context, products.GetValueOrDefault(row.ProductId), row)).Item1;
+                    var stock = (await _feedBuilder.GetStockAsync(context, products.GetValueOrDefault(row.ProductId), row)).Product;
                     decimal price;
                     int quantity;
                     bool enabled;
@@ -140,7 +140,7 @@ public partial class SkroutzManager
     public virtual async Task<SkroutzRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new SkroutzRunResult();
-        if (!await StatusSyncLock.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await PriceStockLock.WaitAsync(waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -173,7 +173,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            StatusSyncLock.Release();
+            PriceStockLock.Release();
         }
 
         return result;
@@ -195,7 +195,7 @@ public partial class SkroutzManager
         var rows = await _productRowService.GetByIdsAsync(rowIds);
         var eligible = rows.Where(row => row.Status == SkroutzProductStatus.Included && string.IsNullOrEmpty(row.BatchId)).Take(SkroutzDefaults.MaxProductsPerBatch).ToList();
         result.Skipped = rowIds.Count - eligible.Count;
-        if (!await StatusSyncLock.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await PriceStockLock.WaitAsync(SkroutzDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -218,7 +218,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            StatusSyncLock.Release();
+            PriceStockLock.Release();
         }
 
         return result;
@@ -235,7 +235,7 @@ public partial class SkroutzManager
     /// </summary>
     public static string ResolveCourier(SkroutzAccount account, Order order)
     {
-        var mapping = (account.CourierMapping ?? string.Empty).Split(SkroutzDefaults.LineSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var mappedCode = (account.CourierMapping ?? string.Empty).Split(SkroutzDefaults.LineSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(line =>
             {
                 var separator = line.IndexOf('=');
@@ -244,8 +244,8 @@ public partial class SkroutzManager
             .Where(line => !string.IsNullOrEmpty(line.Name) && !string.IsNullOrEmpty(line.Code))
             .FirstOrDefault(line => (order.ShippingRateComputationMethodSystemName ?? string.Empty).Contains(line.Name, StringComparison.InvariantCultureIgnoreCase)
                 || (order.ShippingMethod ?? string.Empty).Contains(line.Name, StringComparison.InvariantCultureIgnoreCase)).Code;
-        if (!string.IsNullOrWhiteSpace(mapping))
-            return mapping.Trim().ToLowerInvariant();
+        if (!string.IsNullOrWhiteSpace(mappedCode))
+            return mappedCode.Trim().ToLowerInvariant();
 
         return !string.IsNullOrWhiteSpace(account.DefaultCourierCode)
             ? account.DefaultCourierCode.Trim()

@@ -31,8 +31,8 @@ public partial class SkroutzManager
 
     private static readonly SemaphoreSlim OrderImportLock = new SemaphoreSlim(1, 1);
     private static readonly SemaphoreSlim WebhookLock = new SemaphoreSlim(1, 1);
-    private static readonly SemaphoreSlim StatusSyncLock = new SemaphoreSlim(1, 1);
-    private static readonly SemaphoreSlim SyncRunLock = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim PriceStockLock = new SemaphoreSlim(1, 1);
+    private static readonly SemaphoreSlim SendShipmentsLock = new SemaphoreSlim(1, 1);
     private static readonly SemaphoreSlim FeedLock = new SemaphoreSlim(1, 1);
 
     #endregion
@@ -155,7 +155,7 @@ public partial class SkroutzManager
         var result = new SkroutzRunResult();
 
         var timeout = waitForRun ? SkroutzDefaults.ManualRunWait : TimeSpan.Zero;
-        if (!await SyncRunLock.WaitAsync(timeout))
+        if (!await SendShipmentsLock.WaitAsync(timeout))
         {
             result.IsBusy = true;
             return result;
@@ -252,7 +252,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            SyncRunLock.Release();
+            SendShipmentsLock.Release();
         }
 
         return result;
@@ -283,7 +283,7 @@ public partial class SkroutzManager
 
         result.Skipped = recordIds.Count - records.Count;
 
-        if (!await SyncRunLock.WaitAsync(SkroutzDefaults.ManualRunWait))
+        if (!await SendShipmentsLock.WaitAsync(SkroutzDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -352,7 +352,7 @@ public partial class SkroutzManager
         }
         finally
         {
-            SyncRunLock.Release();
+            SendShipmentsLock.Release();
         }
 
         return result;
