@@ -154,7 +154,7 @@ public class SkroutzFeedBuilder
         })?.Trim() ?? string.Empty;
     }
 
-    public virtual async Task<SkroutzFeedContext> PrepareContextAsync(Domain.SkroutzAccount account)
+    public virtual async Task<SkroutzFeedContext> PrepareContextAsync(SkroutzAccount account)
     {
         var store = await _storeService.GetStoreByIdAsync(account.StoreId);
         var storeUrl = string.IsNullOrWhiteSpace(store?.Url)
@@ -190,7 +190,7 @@ public class SkroutzFeedBuilder
     }
 
     // Null means the product is eligible; otherwise the string is the reason.
-    public virtual async Task<string> GetIneligibilityReasonAsync(Domain.SkroutzAccount account, Product product)
+    public virtual async Task<string> GetIneligibilityReasonAsync(SkroutzAccount account, Product product)
     {
         if (product is null || product.Deleted)
             return "Product not found";
@@ -265,7 +265,7 @@ public class SkroutzFeedBuilder
     // Managed stock is reduced by the account's stock reserve and limited by its
     // maximum quantity; unmanaged stock uses the account's default quantity.
     public virtual async Task<int> GetQuantityAsync(
-        Domain.SkroutzAccount account,
+        SkroutzAccount account,
         Product product,
         ProductAttributeCombination combination,
         bool useDefaultQuantity = true)
@@ -397,7 +397,7 @@ public class SkroutzFeedBuilder
     public virtual async Task<(SkroutzFeedProduct Product, string Reason)> BuildAsync(
         SkroutzFeedContext context,
         Product product,
-        Domain.SkroutzProduct row,
+        SkroutzProduct row,
         IList<string> notes = null)
     {
         var account = context.Account;
@@ -555,7 +555,7 @@ public class SkroutzFeedBuilder
     public virtual async Task<(SkroutzFeedProduct Product, string Reason)> GetStockAsync(
         SkroutzFeedContext context,
         Product product,
-        Domain.SkroutzProduct row)
+        SkroutzProduct row)
     {
         var account = context.Account;
         var ineligibility = await GetIneligibilityReasonAsync(account, product);

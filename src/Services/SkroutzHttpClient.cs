@@ -126,7 +126,7 @@ public class SkroutzHttpClient
             // gövde JSON değil – ön eki aşağıda kullan
         }
 
-        return (prefix + " – " + (body.Length > 500 ? body[..500] : body), (string?)null);
+        return (prefix + " – " + (body.Length > 500 ? body[..500] : body), null);
     }
 
     #endregion
@@ -227,7 +227,7 @@ public class SkroutzHttpClient
 
                     // 429 her zaman, 5xx yalnızca GET için yeniden denenir.
                     retryable = http.StatusCode == HttpStatusCode.TooManyRequests ||
-                                (idempotent && (int)response.StatusCode >= 500);
+                                (idempotent && response.StatusCode >= 500);
                 }
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)

@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
 
             switch (record.ShipmentMode)
             {
-                case Domain.SkroutzShipmentMode.SkroutzLastMile:
+                case SkroutzShipmentMode.SkroutzLastMile:
                     if (!account.SendSetAsReady || !record.SetAsReadyRequired)
                     {
                         record.ShipmentStatus = SkroutzShipmentStatus.NotRequired;
@@ -104,7 +104,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                         relatedEntityId: record.Code);
                     break;
 
-                case Domain.SkroutzShipmentMode.MerchantCourier:
+                case SkroutzShipmentMode.MerchantCourier:
                     if (!account.SendTrackingDetails)
                     {
                         record.ShipmentStatus = SkroutzShipmentStatus.NotRequired;

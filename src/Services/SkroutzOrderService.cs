@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Marketplace.Skroutz.Domain;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Shipping;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Marketplace.Skroutz.Services;
@@ -13,7 +14,7 @@ public class SkroutzOrderService
     #region Fields
 
     protected readonly IRepository<Order> _orderRepository;
-    protected readonly IRepository<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder> _skroutzOrderRepository;
+    protected readonly IRepository<SkroutzOrder> _skroutzOrderRepository;
     protected readonly IRepository<SkroutzOrderItem> _skroutzOrderItemRepository;
 
     #endregion
@@ -21,7 +22,7 @@ public class SkroutzOrderService
     #region Ctor
 
     public SkroutzOrderService(IRepository<Order> orderRepository,
-        IRepository<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder> skroutzOrderRepository,
+        IRepository<SkroutzOrder> skroutzOrderRepository,
         IRepository<SkroutzOrderItem> skroutzOrderItemRepository)
     {
         _orderRepository = orderRepository;
@@ -33,13 +34,13 @@ public class SkroutzOrderService
 
     #region Methods
 
-    public virtual async Task<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder> GetByIdAsync(int id) =>
+    public virtual async Task<SkroutzOrder> GetByIdAsync(int id) =>
         id > 0 ? await _skroutzOrderRepository.GetByIdAsync(id) : null;
 
-    public virtual async Task<IList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> GetByIdsAsync(IList<int> ids)
+    public virtual async Task<IList<SkroutzOrder>> GetByIdsAsync(IList<int> ids)
     {
         if (ids == null || !ids.Any())
-            return new List<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>();
+            return new List<SkroutzOrder>();
 
         var distinctIds = ids.Distinct().ToArray();
         return await _skroutzOrderRepository.Table.Where(x => distinctIds.Contains(x.Id)).ToListAsync();
@@ -48,7 +49,7 @@ public class SkroutzOrderService
     /// <summary>
     /// Gets the record by its marketplace order code (trimmed)
     /// </summary>
-    public virtual async Task<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder> GetByCodeAsync(string code)
+    public virtual async Task<SkroutzOrder> GetByCodeAsync(string code)
     {
         if (string.IsNullOrWhiteSpace(code))
             return null;
@@ -60,21 +61,21 @@ public class SkroutzOrderService
     /// <summary>
     /// Gets the record linked to the given nop order.
     /// </summary>
-    public virtual async Task<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder> GetByOrderIdAsync(int orderId) =>
+    public virtual async Task<SkroutzOrder> GetByOrderIdAsync(int orderId) =>
         orderId > 0
             ? await _skroutzOrderRepository.Table.FirstOrDefaultAsync(x => x.OrderId == orderId)
             : null;
 
-    public virtual async Task InsertAsync(global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder record) =>
+    public virtual async Task InsertAsync(SkroutzOrder record) =>
         await _skroutzOrderRepository.InsertAsync(record);
 
-    public virtual async Task UpdateAsync(global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder record)
+    public virtual async Task UpdateAsync(SkroutzOrder record)
     {
         record.UpdatedOnUtc = DateTime.UtcNow;
         await _skroutzOrderRepository.UpdateAsync(record);
     }
 
-    public virtual async Task<IPagedList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> SearchAsync(int? accountId = null, string state = null,
+    public virtual async Task<IPagedList<SkroutzOrder>> SearchAsync(int? accountId = null, string state = null,
         int? importStatusId = null, int? shipmentStatusId = null, int? invoiceStatusId = null,
         string code = null, int? orderId = null, DateTime? placedFromUtc = null, DateTime? placedToUtc = null,
         int pageIndex = 0, int pageSize = int.MaxValue)
@@ -118,16 +119,16 @@ public class SkroutzOrderService
     }
 
     /// <summary>
-    /// Gets orders of the selected account waiting for shipment registration: ShipmentStatusId == 10, or
-    /// ShipmentStatusId == 30 with NextShipmentAttemptOnUtc null or <= utcNow.
+    /// Gets orders of the selected account waiting for shipment registration: shipment status Pending, or
+    /// Failed with NextShipmentAttemptOnUtc null or <= utcNow.
     /// </summary>
-    public virtual async Task<IList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> GetOrdersForShipmentAsync(int accountId, DateTime utcNow, int maxCount)
+    public virtual async Task<IList<SkroutzOrder>> GetOrdersForShipmentAsync(int accountId, DateTime utcNow, int maxCount)
     {
         return await _skroutzOrderRepository.Table
             .Where(x => x.AccountId == accountId
                         && x.OrderId > 0
-                        && (x.ShipmentStatusId == 10
-                            || (x.ShipmentStatusId == 30
+                        && (x.ShipmentStatusId == (int)SkroutzShipmentStatus.Pending
+                            || (x.ShipmentStatusId == (int)SkroutzShipmentStatus.Failed
                                 && (x.NextShipmentAttemptOnUtc == null || x.NextShipmentAttemptOnUtc <= utcNow))))
             .OrderBy(x => x.Id)
             .Take(maxCount)
@@ -135,16 +136,16 @@ public class SkroutzOrderService
     }
 
     /// <summary>
-    /// Gets orders of the selected account waiting for invoice/receipt: InvoiceStatusId == 10, or
-    /// InvoiceStatusId == 30 with NextInvoiceAttemptOnUtc null or <= utcNow.
+    /// Gets orders of the selected account waiting for invoice/receipt: invoice status Pending, or
+    /// Failed with NextInvoiceAttemptOnUtc null or <= utcNow.
     /// </summary>
-    public virtual async Task<IList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> GetOrdersForInvoiceAsync(int accountId, DateTime utcNow, int maxCount)
+    public virtual async Task<IList<SkroutzOrder>> GetOrdersForInvoiceAsync(int accountId, DateTime utcNow, int maxCount)
     {
         return await _skroutzOrderRepository.Table
             .Where(x => x.AccountId == accountId
                         && x.OrderId > 0
-                        && (x.InvoiceStatusId == 10
-                            || (x.InvoiceStatusId == 30
+                        && (x.InvoiceStatusId == (int)SkroutzInvoiceStatus.Pending
+                            || (x.InvoiceStatusId == (int)SkroutzInvoiceStatus.Failed
                                 && (x.NextInvoiceAttemptOnUtc == null || x.NextInvoiceAttemptOnUtc <= utcNow))))
             .OrderBy(x => x.Id)
             .Take(maxCount)
@@ -155,13 +156,13 @@ public class SkroutzOrderService
     /// Gets non-final records of the selected account (linked to a nop order or waiting for import) not checked
     /// since the given time, ordered by LastCheckedUtc and then by id.
     /// </summary>
-    public virtual async Task<IList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> GetOrdersToReconcileAsync(int accountId, DateTime checkedBeforeUtc, int maxCount)
+    public virtual async Task<IList<SkroutzOrder>> GetOrdersToReconcileAsync(int accountId, DateTime checkedBeforeUtc, int maxCount)
     {
         var finalStates = SkroutzDefaults.FinalOrderStates;
         return await _skroutzOrderRepository.Table
             .Where(x => x.AccountId == accountId
                         && !finalStates.Contains(x.State)
-                        && (x.OrderId > 0 || x.ImportStatusId == 5)
+                        && (x.OrderId > 0 || x.ImportStatusId == (int)SkroutzOrderImportStatus.WaitingForAcceptance)
                         && (x.LastCheckedUtc == null || x.LastCheckedUtc < checkedBeforeUtc))
             .OrderBy(x => x.LastCheckedUtc)
             .ThenBy(x => x.Id)
@@ -174,7 +175,7 @@ public class SkroutzOrderService
     /// first those whose nop order is deleted, cancelled/complete or shipped/delivered, then those without a nop order
     /// that are final or imported, and those whose nop order no longer exists.
     /// </summary>
-    public virtual async Task<IList<global::MelveVo.Plugin.Marketplace.Skroutz.Domain.SkroutzOrder>> GetOrdersForPiiCleanupAsync(DateTime updatedBeforeUtc, int maxCount)
+    public virtual async Task<IList<SkroutzOrder>> GetOrdersForPiiCleanupAsync(DateTime updatedBeforeUtc, int maxCount)
     {
         var finalStates = SkroutzDefaults.FinalOrderStates;
         var orders = _orderRepository.Table;
@@ -185,10 +186,10 @@ public class SkroutzOrderService
                         && x.record.PiiDeletedOnUtc == null
                         && ((x.record.LastCheckedUtc ?? x.record.CreatedOnUtc) < updatedBeforeUtc)
                         && (x.order.Deleted
-                            || x.order.OrderStatusId == 30
-                            || x.order.OrderStatusId == 40
-                            || x.order.ShippingStatusId == 30
-                            || x.order.ShippingStatusId == 40))
+                            || x.order.OrderStatusId == (int)OrderStatus.Complete
+                            || x.order.OrderStatusId == (int)OrderStatus.Cancelled
+                            || x.order.ShippingStatusId == (int)ShippingStatus.Shipped
+                            || x.order.ShippingStatusId == (int)ShippingStatus.Delivered))
             .OrderBy(x => x.record.Id)
             .Select(x => x.record)
             .Take(maxCount)
@@ -201,7 +202,7 @@ public class SkroutzOrderService
         var remainingOrders = await _skroutzOrderRepository.Table
             .Where(x => x.PiiDeletedOnUtc == null
                         && ((x.LastCheckedUtc ?? x.CreatedOnUtc) < updatedBeforeUtc)
-                        && ((x.OrderId == 0 && (finalStates.Contains(x.State) || x.ImportStatusId == 20))
+                        && ((x.OrderId == 0 && (finalStates.Contains(x.State) || x.ImportStatusId == (int)SkroutzOrderImportStatus.Skipped))
                             || (x.OrderId > 0 && !orders.Any(order => order.Id == x.OrderId))))
             .OrderBy(x => x.Id)
             .Take(remaining)
@@ -212,12 +213,12 @@ public class SkroutzOrderService
 
     /// <summary>
     /// Counts records grouped by account id that are waiting for their initial import
-    /// (ImportStatusId == 5 AND State == "open").
+    /// (WaitingForAcceptance and State == "open").
     /// </summary>
     public virtual async Task<IDictionary<int, int>> GetWaitingCountsAsync()
     {
         return (await _skroutzOrderRepository.Table
-            .Where(x => x.ImportStatusId == 5 && x.State == SkroutzDefaults.OrderStates.Open)
+            .Where(x => x.ImportStatusId == (int)SkroutzOrderImportStatus.WaitingForAcceptance && x.State == SkroutzDefaults.OrderStates.Open)
             .GroupBy(x => x.AccountId)
             .Select(g => new { AccountId = g.Key, Count = g.Count() })
             .ToListAsync())

@@ -14,13 +14,13 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
     {
         protected readonly IRepository<Product> _productRepository;
         protected readonly IRepository<ProductCategory> _productCategoryRepository;
-        protected readonly IRepository<Domain.SkroutzProduct> _rowRepository;
+        protected readonly IRepository<SkroutzProduct> _rowRepository;
         protected readonly IStoreMappingService _storeMappingService;
 
         public SkroutzProductService(
             IRepository<Product> productRepository,
             IRepository<ProductCategory> productCategoryRepository,
-            IRepository<Domain.SkroutzProduct> rowRepository,
+            IRepository<SkroutzProduct> rowRepository,
             IStoreMappingService storeMappingService)
         {
             _productRepository = productRepository;
@@ -30,38 +30,34 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         }
 
         #region Rows (CRUD)
-        public virtual async Task<Domain.SkroutzProduct> GetByIdAsync(int id)
+        public virtual async Task<SkroutzProduct> GetByIdAsync(int id)
         {
             return id > 0
                 ? await _rowRepository.GetByIdAsync(id)
                 : null;
         }
 
-        public virtual async Task<IList<Domain.SkroutzProduct>> GetByIdsAsync(IList<int> ids)
+        public virtual async Task<IList<SkroutzProduct>> GetByIdsAsync(IList<int> ids)
         {
             if (ids == null || !ids.Any())
-                return new List<Domain.SkroutzProduct>();
+                return new List<SkroutzProduct>();
 
             var distinctIds = ids.Distinct().ToArray();
 
-            var result = await _rowRepository.Table
+            return await _rowRepository.Table
                 .Where(x => distinctIds.Contains(x.Id))
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>Returns the Skroutz row for a (product, account) pair, or null if not yet created.</summary>
-        public virtual async Task<Domain.SkroutzProduct> GetRowAsync(int accountId, int productId)
+        public virtual async Task<SkroutzProduct> GetRowAsync(int accountId, int productId)
         {
-            var row = await _rowRepository.Table
+            return await _rowRepository.Table
                 .FirstOrDefaultAsync(x => x.AccountId == accountId && x.ProductId == productId);
-
-            return row;
         }
 
         /// <summary>Find a row by Skroutz's uid (used by feed and reconciliation).</summary>
-        public virtual async Task<Domain.SkroutzProduct> GetRowByUniqueIdAsync(int accountId, string uniqueId)
+        public virtual async Task<SkroutzProduct> GetRowByUniqueIdAsync(int accountId, string uniqueId)
         {
             if (string.IsNullOrWhiteSpace(uniqueId)) return null;
             uniqueId = uniqueId.Trim();
@@ -70,7 +66,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         }
 
         /// <summary>List rows for a product (all accounts if accountId==0).</summary>
-        public virtual async Task<IList<Domain.SkroutzProduct>> GetRowsByProductAsync(int productId, int accountId = 0)
+        public virtual async Task<IList<SkroutzProduct>> GetRowsByProductAsync(int productId, int accountId = 0)
         {
             var query = _rowRepository.Table.Where(x => x.ProductId == productId);
             if (accountId > 0)
@@ -78,18 +74,18 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             return await query.OrderBy(x => x.AccountId).ToListAsync();
         }
 
-        public virtual async Task InsertAsync(Domain.SkroutzProduct row)
+        public virtual async Task InsertAsync(SkroutzProduct row)
         {
             await _rowRepository.InsertAsync(row);
         }
 
-        public virtual async Task UpdateAsync(Domain.SkroutzProduct row)
+        public virtual async Task UpdateAsync(SkroutzProduct row)
         {
             row.UpdatedOnUtc = DateTime.UtcNow;
             await _rowRepository.UpdateAsync(row);
         }
 
-        public virtual async Task UpdateAsync(IList<Domain.SkroutzProduct> rows)
+        public virtual async Task UpdateAsync(IList<SkroutzProduct> rows)
         {
             if (rows == null || !rows.Any()) return;
             var now = DateTime.UtcNow;
@@ -99,7 +95,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         }
 
         /// <summary>Search Skroutz rows for admin grid, filtered by status, category and product text.</summary>
-        public virtual async Task<IPagedList<Domain.SkroutzProduct>> SearchAsync(
+        public virtual async Task<IPagedList<SkroutzProduct>> SearchAsync(
             int accountId,
             int? statusId = null,
             string searchText = null,
@@ -124,22 +120,19 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                 query = query.Where(x => x.UniqueId.Contains(text) || products.Any(p => p.Id == x.ProductId));
             }
 
-            var sorted = query.OrderBy(x => x.ProductId).ThenBy(x => x.Id);
-            return await sorted.ToPagedListAsync(pageIndex, pageSize);
+            return await query.OrderBy(x => x.ProductId).ThenBy(x => x.Id).ToPagedListAsync(pageIndex, pageSize);
         }
 
         /// <summary>
         /// Get rows created since lastId for feed delta updates (cursor-based).
         /// </summary>
-        public virtual async Task<IList<Domain.SkroutzProduct>> GetRowsForFeedAsync(int accountId, int afterId, int count)
+        public virtual async Task<IList<SkroutzProduct>> GetRowsForFeedAsync(int accountId, int afterId, int count)
         {
-            var result = await _rowRepository.Table
-                .Where(x => x.AccountId == accountId && x.Id > afterId && x.StatusId != 30)
+            return await _rowRepository.Table
+                .Where(x => x.AccountId == accountId && x.Id > afterId && x.StatusId != (int)SkroutzProductStatus.Excluded)
                 .OrderBy(x => x.Id)
                 .Take(count)
                 .ToListAsync();
-
-            return result;
         }
 
         /// <summary>Get products that are eligible but have no Skroutz row for this account.</summary>
@@ -150,7 +143,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
                             !x.Deleted &&
                             x.Published &&
                             x.VisibleIndividually &&
-                            x.ProductTypeId == 5);
+                            x.ProductTypeId == (int)ProductType.SimpleProduct);
 
             // Filter by product key: require non-null/non-empty key field
             switch (account.ProductKey)
@@ -172,8 +165,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
             var rowsForAccount = _rowRepository.Table.Where(x => x.AccountId == account.Id);
             query = query.Where(p => !rowsForAccount.Any(r => r.ProductId == p.Id));
 
-            var result = await query.OrderBy(x => x.Id).Take(count).ToListAsync();
-            return result;
+            return await query.OrderBy(x => x.Id).Take(count).ToListAsync();
         }
         #endregion
 
@@ -217,32 +209,28 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         /// <summary>
         /// Get all rows of a batch.
         /// </summary>
-        public virtual async Task<IList<Domain.SkroutzProduct>> GetRowsByBatchAsync(int accountId, string batchId)
+        public virtual async Task<IList<SkroutzProduct>> GetRowsByBatchAsync(int accountId, string batchId)
         {
-            var rows = await _rowRepository.Table
+            return await _rowRepository.Table
                 .Where(x => x.AccountId == accountId && x.BatchId == batchId)
                 .ToListAsync();
-
-            return rows;
         }
 
         /// <summary>
-        /// Get pending rows (status 10, not in a batch) that are due for sync and below the attempt limit.
+        /// Get pending rows (status Included, not in a batch) that are due for sync and below the attempt limit.
         /// </summary>
-        public virtual async Task<IList<Domain.SkroutzProduct>> GetRowsToSyncAsync(int accountId, DateTime utcNow, int maxAttempts, int afterId, int count)
+        public virtual async Task<IList<SkroutzProduct>> GetRowsToSyncAsync(int accountId, DateTime utcNow, int maxAttempts, int afterId, int count)
         {
-            var rows = await _rowRepository.Table
+            return await _rowRepository.Table
                 .Where(x => x.AccountId == accountId &&
                             x.Id > afterId &&
-                            x.StatusId == 10 &&
+                            x.StatusId == (int)SkroutzProductStatus.Included &&
                             x.BatchId == null &&
                             x.Attempts < maxAttempts &&
                             (x.NextAttemptOnUtc == null || x.NextAttemptOnUtc <= utcNow))
                 .OrderBy(x => x.Id)
                 .Take(count)
                 .ToListAsync();
-
-            return rows;
         }
         #endregion
 
@@ -251,7 +239,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services
         public virtual async Task<int> RetryFailedBatchesAsync(int accountId)
         {
             var rows = await _rowRepository.Table
-                .Where(x => x.AccountId == accountId && x.Attempts > 0 && x.StatusId == 10)
+                .Where(x => x.AccountId == accountId && x.Attempts > 0 && x.StatusId == (int)SkroutzProductStatus.Included)
                 .ToListAsync();
 
             foreach (var row in rows)
