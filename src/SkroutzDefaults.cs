@@ -56,25 +56,25 @@ public class SkroutzDefaults
     /// Import recent orders task.
     /// </summary>
     public static (string Type, string Name, int Seconds) ImportOrdersTask =>
-        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.ImportOrdersTask, " + SystemName + "", "Skroutz import orders", 120);
+        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.ImportOrdersTask, " + SystemName, "Skroutz import orders", 120);
 
     /// <summary>
     /// Send pending shipments task.
     /// </summary>
     public static (string Type, string Name, int Seconds) SendShipmentsTask =>
-        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.SendShipmentsTask, " + SystemName + "", "Skroutz send shipments", 300);
+        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.SendShipmentsTask, " + SystemName, "Skroutz send shipments", 300);
 
     /// <summary>
     /// Generate feed task.
     /// </summary>
     public static (string Type, string Name, int Seconds) GenerateFeedTask =>
-        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.GenerateFeedTask, " + SystemName + "", "Skroutz generate feed", 3600);
+        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.GenerateFeedTask, " + SystemName, "Skroutz generate feed", 3600);
 
     /// <summary>
     /// Synchronize price and stock task.
     /// </summary>
     public static (string Type, string Name, int Seconds) SyncPriceStockTask =>
-        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.SyncPriceStockTask, " + SystemName + "", "Skroutz synchronize price stock", 900);
+        ("MelveVo.Plugin.Marketplace.Skroutz.Services.TaskScheduler.SyncPriceStockTask, " + SystemName, "Skroutz synchronize price stock", 900);
 
     /// <summary>
     /// Name of the prepaid payment option registered for orders imported from this plugin.
@@ -99,7 +99,7 @@ public class SkroutzDefaults
     /// <summary>
     /// Value sent in the User-Agent header for API payloads.
     /// </summary>
-    public static string UserAgent => string.Format(CultureInfo.InvariantCulture, "nopCommerce/{0}/{1} {2}", SystemName, decimal.One, "https://plugins.example");
+    public static string UserAgent => string.Format(CultureInfo.InvariantCulture, "nopCommerce/{0}/{1} {2}", SystemName, 1, "https://plugins.example");
 
     /// <summary>
     /// Header containing the Skroutz request identifier.
@@ -639,7 +639,7 @@ public class SkroutzDefaults
     /// <summary>
     /// Prefix of the order notes written by the plugin.
     /// </summary>
-    public static string LogPrefix => "[Skroutz] ";
+    public static string OrderNotePrefix => "[Skroutz] ";
 
     /// <summary>
     /// Message of a rejection without a reason.

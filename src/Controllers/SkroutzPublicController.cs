@@ -105,19 +105,19 @@ public class SkroutzPublicController : Controller
     #region Public endpoints
 
     /// <summary>
-    /// GET /skroutz/feed/{token} - the prepared XML feed (HEAD is accepted as well)
+    /// GET /MelveVo_Skroutz_feed_{token}.xml - the prepared XML feed (HEAD is accepted as well)
     /// </summary>
     [HttpGet, HttpHead]
     public virtual async Task<IActionResult> Feed(string token)
         => await ServeFeedAsync(token, gzip: false);
 
-    /// <summary>GET /skroutz/feed/{token}/gz - the prepared feed, statically gzipped</summary>
+    /// <summary>GET /MelveVo_Skroutz_feed_{token}.xml.gz - the prepared feed, statically gzipped</summary>
     [HttpGet, HttpHead]
     public virtual async Task<IActionResult> FeedGz(string token)
         => await ServeFeedAsync(token, gzip: true);
 
     /// <summary>
-    /// POST /skroutz/webhook/{token} - inbound order events. The body is read within the
+    /// POST /MelveVo_Skroutz_webhook_{token} - inbound order events. The body is read within the
     /// configured size budget and handed over to be stored.
     /// </summary>
     [HttpPost, IgnoreAntiforgeryToken]
@@ -146,8 +146,8 @@ public class SkroutzPublicController : Controller
                 return PlainStatus(403);
             }
 
-            /// The declared Content-Length is only a hint - a client can lie or omit it,
-            /// so the body budget has to be re-checked while reading
+            // The declared Content-Length is only a hint - a client can lie or omit it,
+            // so the body budget has to be re-checked while reading
             await using var buffer = new MemoryStream();
             var chunk = new byte[8192];
             int read;
@@ -159,7 +159,7 @@ public class SkroutzPublicController : Controller
                 buffer.Write(chunk, 0, read);
             }
 
-            /// A leading UTF-8 BOM is stripped from the body
+            // A leading UTF-8 BOM is stripped from the body
             var body = Encoding.UTF8.GetString(buffer.ToArray()).TrimStart('\uFEFF');
 
             var status = await _skroutzManager.StoreWebhookEventAsync(account, body, remoteIp);

@@ -191,8 +191,8 @@ public partial class SkroutzManager
         await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = orderId,
-            Note = note.StartsWith(SkroutzDefaults.LogPrefix, StringComparison.InvariantCulture) ?
-                note : SkroutzDefaults.LogPrefix + note,
+            Note = note.StartsWith(SkroutzDefaults.OrderNotePrefix, StringComparison.InvariantCulture) ?
+                note : SkroutzDefaults.OrderNotePrefix + note,
             DisplayToCustomer = false,
             CreatedOnUtc = DateTime.UtcNow
         });

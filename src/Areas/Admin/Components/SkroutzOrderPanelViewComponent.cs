@@ -126,6 +126,6 @@ public class SkroutzOrderPanelViewComponent : NopViewComponent
 
         ViewBag.HideBlock = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), SkroutzDefaults.HideOrderBlock);
 
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzOrderPanel.cshtml", model);
+        return View(SkroutzDefaults.ViewPathBase + "/SkroutzOrderPanel.cshtml", model);
     }
 }

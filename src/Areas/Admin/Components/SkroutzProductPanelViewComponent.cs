@@ -94,6 +94,6 @@ public class SkroutzProductPanelViewComponent : NopViewComponent
 
         ViewBag.HideBlock = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), SkroutzDefaults.HideProductBlock);
 
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProductPanel.cshtml", model);
+        return View(SkroutzDefaults.ViewPathBase + "/SkroutzProductPanel.cshtml", model);
     }
 }

@@ -122,17 +122,17 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Controllers
 
             model.AvailableShipmentStatuses = (await SkroutzShipmentStatus.Pending.ToSelectListAsync(false,
                     useLocalization: true))
-                .Where(item => item.Value != 0.ToString())
+                .Where(item => item.Value != ((int)SkroutzShipmentStatus.NotRequired).ToString())
                 .Select(item => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(item.Text, item.Value)).ToList();
             model.AvailableShipmentStatuses.Insert(0, new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(allText, "0"));
 
             model.AvailableInvoiceStatuses = (await SkroutzInvoiceStatus.Pending.ToSelectListAsync(false,
                     useLocalization: true))
-                .Where(item => item.Value != 0.ToString())
+                .Where(item => item.Value != ((int)SkroutzInvoiceStatus.NotRequired).ToString())
                 .Select(item => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(item.Text, item.Value)).ToList();
             model.AvailableInvoiceStatuses.Insert(0, new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(allText, "0"));
 
-            return View($"~/Plugins/{PluginLog.Folder}/Areas/Admin/Views/SkroutzOrder/List.cshtml", model);
+            return View(SkroutzDefaults.ViewPathBase + "/SkroutzOrder/List.cshtml", model);
         }
 
         [HttpPost]
@@ -301,7 +301,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Areas.Admin.Controllers
                 .Select(item => new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(item.Text, item.Value)).ToList();
             model.AvailableStatuses.Insert(0, new Microsoft.AspNetCore.Mvc.Rendering.SelectListItem(allText, "-1"));
 
-            return View($"~/Plugins/{PluginLog.Folder}/Areas/Admin/Views/SkroutzWebhook/List.cshtml", model);
+            return View(SkroutzDefaults.ViewPathBase + "/SkroutzWebhook/List.cshtml", model);
         }
 
         [HttpPost]

@@ -72,7 +72,7 @@ public class SkroutzProductController : BaseAdminController
 
         await _baseAdminModelFactory.PrepareCategoriesAsync(model.AvailableCategories, true);
 
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/List.cshtml", model);
+        return View(SkroutzDefaults.ViewPathBase + "/SkroutzProduct/List.cshtml", model);
     }
 
     //products list
@@ -180,7 +180,7 @@ public class SkroutzProductController : BaseAdminController
 
         await _baseAdminModelFactory.PrepareCategoriesAsync(model.AvailableCategories, true);
 
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", model);
+        return View(SkroutzDefaults.ViewPathBase + "/SkroutzProduct/_ProductAddPopup.cshtml", model);
     }
 
     //add product popup list
@@ -240,7 +240,7 @@ public class SkroutzProductController : BaseAdminController
         searchModel.SetPopupGridPageSize();
         await _baseAdminModelFactory.PrepareCategoriesAsync(searchModel.AvailableCategories, true);
 
-        return View("~/Plugins/MelveVo.Plugin.Marketplace.Skroutz/Areas/Admin/Views/SkroutzProduct/_ProductAddPopup.cshtml", searchModel);
+        return View(SkroutzDefaults.ViewPathBase + "/SkroutzProduct/_ProductAddPopup.cshtml", searchModel);
     }
 
     //add single product (from product edit page)

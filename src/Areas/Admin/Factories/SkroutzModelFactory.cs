@@ -78,9 +78,8 @@ public class SkroutzModelFactory
     {
         if (result.IsBusy)
         {
-            string busyMessage = await _localizationService.GetResourceAsync(
-                "MelveVo.Plugin.Marketplace.Skroutz.Task.SkippedBusy");
-            return (busyMessage, false);
+            return (await _localizationService.GetResourceAsync(
+                "MelveVo.Plugin.Marketplace.Skroutz.Task.SkippedBusy"), false);
         }
 
         string localized = await _localizationService.GetResourceAsync(resourceName);
@@ -102,7 +101,7 @@ public class SkroutzModelFactory
         string customOrderNumber,
         string storeName)
     {
-        Models.SkroutzOrderModel model = new()
+        return new Models.SkroutzOrderModel
         {
             Id = record.Id,
             AccountId = record.AccountId,
@@ -130,7 +129,6 @@ public class SkroutzModelFactory
             LastError = record.LastError,
             CanAccept = record.OrderId == 0 && record.State == "pending acceptance"
         };
-        return model;
     }
 
     public virtual async Task<Models.SkroutzProductModel> PrepareProductModelAsync(
