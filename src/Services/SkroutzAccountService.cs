@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Marketplace.Skroutz.Services;
 
 public class SkroutzAccountService
 {
-    private static readonly CacheKey PublicFeedTokensKey = new("Skroutz.accounts.tokens");
+    private static readonly CacheKey AccountTokensKey = new("Skroutz.accounts.tokens");
 
     protected readonly IRepository<SkroutzAccount> _accountRepository;
     protected readonly IRepository<SkroutzOrder> _orderRepository;
@@ -46,7 +46,7 @@ public class SkroutzAccountService
 
     protected async Task<List<AccountTokens>> GetActiveTokensAsync()
     {
-        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(PublicFeedTokensKey);
+        var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(AccountTokensKey);
 
         return await _staticCacheManager.GetAsync(cacheKey,
             async () => (await _accountRepository.Table
@@ -64,7 +64,7 @@ public class SkroutzAccountService
 
     protected async Task ClearCacheAsync()
     {
-        await _staticCacheManager.RemoveAsync(PublicFeedTokensKey);
+        await _staticCacheManager.RemoveAsync(AccountTokensKey);
     }
 
     public static bool HasCredentials(SkroutzAccount account) => account is not null && !string.IsNullOrWhiteSpace(account.ApiToken);

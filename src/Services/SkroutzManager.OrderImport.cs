@@ -284,8 +284,8 @@ public partial class SkroutzManager
             await AddOrderNoteAsync(orderEntity.Id,
                 $"Skroutz collection point: {skroutzAddress.CollectionPointAddress}");
         
-        var records = await _skroutzOrderService.GetItemsAsync(record.Id);
-        var itemsByLine = records.ToDictionary(item => item.LineItemId ?? string.Empty);
+        var orderItems = await _skroutzOrderService.GetItemsAsync(record.Id);
+        var itemsByLine = orderItems.ToDictionary(item => item.LineItemId ?? string.Empty);
 
         for (var index = 0; index < lineProducts.Count; index++)
         {
